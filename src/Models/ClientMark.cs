@@ -1,0 +1,20 @@
+using System.Xml.Serialization;
+
+namespace Calvomex.ModManager.Models
+{
+    // One client's mark: the client as an attribute, the id as text.
+    public class ClientMark
+    {
+        /// <summary>
+        /// Serialized as an XML attribute named Client.
+        /// </summary>
+        [XmlAttribute("Client")]
+        public string Client { get; set; }
+
+        /// <summary>
+        /// The id is the element's text content rather than a child element.
+        /// </summary>
+        [XmlText]
+        public string Id { get; set; }
+    }
+}
