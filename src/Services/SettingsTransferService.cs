@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using System.IO;
 using System.Reflection;
 using System.Xml;
@@ -15,6 +17,21 @@ namespace Calvomex.ModManager.Services
     {
         private const int FormatVersion = 1;
 
+        /// <summary>
+        /// The presets and the checked selection that travel with the settings; the mods view
+        /// model fills and files them, and Restore reports back what was kept.
+        /// </summary>
+        public class TransferredMods
+        {
+            public XElement Selection;
+            public List<KeyValuePair<string, XElement>> Presets = new List<KeyValuePair<string, XElement>>();
+            public DateTime? Saved;
+            public int PresetsAdded;
+            public string SelectionPreset;
+
+            public bool IsEmpty => Selection == null && Presets.Count == 0;
+        }
+
         public static string FileExtension
         {
             // Gives ".settingswot".
@@ -22,7 +39,7 @@ namespace Calvomex.ModManager.Services
         }
 
         /// <summary>Writes the settings to <paramref name="path"/>.</summary>
-        public static void Export(AppConfig config, string path)
+        public static void Export(AppConfig config, string path, TransferredMods mods = null)
         {
             // The element names are the file format. ModListStars is written as ModListWidth and
             // PreviewStars as PreviewWeight, and Import maps them back, so renaming either breaks
@@ -57,7 +74,10 @@ namespace Calvomex.ModManager.Services
                         Value("AutoHideScrollbars", options.AutoHideScrollbars),
                         Value("ShareStatistics", options.ShareStatistics)),
                     new XElement("CollapsedGroups",
-                        config.CollapsedGroups.ConvertAll(group => new XElement("Group", group)))));
+                        config.CollapsedGroups.ConvertAll(group => new XElement("Group", group))),
+                    mods == null ? null : new XElement("Mods",
+                        mods.Selection == null ? null : new XElement("Selection", mods.Selection),
+                        mods.Presets.Select(p => new XElement("Preset", new XAttribute("Name", p.Key), p.Value)))));
 
             // Overwrites an existing file. Write errors reach the caller.
             document.Save(path);
@@ -70,7 +90,14 @@ namespace Calvomex.ModManager.Services
         /// <returns>The number of settings that were applied, or -1 when the file is not ours.</returns>
         public static int Import(AppConfig config, string path, out string exportedFromGame)
         {
+            return Import(config, path, out exportedFromGame, out _);
+        }
+
+        /// <summary>As Import, also handing back the presets and selection the file carries.</summary>
+        public static int Import(AppConfig config, string path, out string exportedFromGame, out TransferredMods mods)
+        {
             exportedFromGame = null;
+            mods = null;
 
             XDocument document;
             // A file with a DOCTYPE throws instead of loading, and no outside resource is fetched.
@@ -135,6 +162,17 @@ namespace Calvomex.ModManager.Services
                         config.CollapsedGroups.Add(name);
                 }
                 applied++;
+            }
+
+            var carried = root.Element("Mods");
+            if (carried != null)
+            {
+                mods = new TransferredMods { Selection = carried.Element("Selection")?.Elements().FirstOrDefault() };
+                if (DateTime.TryParseExact((string)root.Attribute("Created"), "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.None, out var saved))
+                    mods.Saved = saved;
+                foreach (var preset in carried.Elements("Preset"))
+                    if (preset.Elements().FirstOrDefault() is XElement body && !string.IsNullOrWhiteSpace((string)preset.Attribute("Name")))
+                        mods.Presets.Add(new KeyValuePair<string, XElement>((string)preset.Attribute("Name"), body));
             }
 
             Logger.Info("Settings imported from " + path + " (" + applied + " preference(s))");

@@ -1,0 +1,39 @@
+using Microsoft.Win32;
+
+namespace Calvomex.ModManager.Tests
+{
+    /// <summary>
+    /// Points the program's data folder (the DataDir registry value ConfigurationService reads) at a
+    /// fresh temp folder, and hands out temp folders that are removed afterwards.
+    /// </summary>
+    public sealed class TempDir : IDisposable
+    {
+        public string Path { get; } = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "cmx-" + Guid.NewGuid().ToString("N"));
+
+        public TempDir() { Directory.CreateDirectory(Path); }
+
+        public string File(string relative, string text)
+        {
+            var full = System.IO.Path.Combine(Path, relative);
+            Directory.CreateDirectory(System.IO.Path.GetDirectoryName(full));
+            System.IO.File.WriteAllText(full, text);
+            return full;
+        }
+
+        public void Dispose()
+        {
+            try { Directory.Delete(Path, true); } catch { }
+        }
+
+        public static TempDir AsDataDirectory()
+        {
+            var dir = new TempDir();
+            using (var key = Registry.CurrentUser.CreateSubKey(@"Software\Calvomex\WoTModManager"))
+                key.SetValue("DataDir", dir.Path);
+            return dir;
+        }
+    }
+
+    [CollectionDefinition("data folder", DisableParallelization = true)]
+    public class DataFolderCollection { }
+}
