@@ -169,5 +169,56 @@ namespace Calvomex.ModManager.Models
         /// </summary>
         [XmlElement("AutoUpdateIntervalMinutes")]
         public int AutoUpdateIntervalMinutes { get; set; } = 30;
+
+        [XmlElement("AuthorsPlacement")]
+        public string AuthorsPlacement { get; set; }
+
+        [XmlElement("AuthorsSort")]
+        public string AuthorsSort { get; set; }
+
+        [XmlElement("AuthorsSortReversed")]
+        public bool AuthorsSortReversed { get; set; }
+
+        /// <summary>The UTC day the environment was last sent with the install counts.</summary>
+        [XmlElement("CountedEnvDay")]
+        public string CountedEnvDay { get; set; }
+
+        [XmlArray("CountedMods")]
+        [XmlArrayItem("Id")]
+        public List<string> CountedMods { get; set; } = new List<string>();
+
+        [XmlElement("CountedUser")]
+        public bool CountedUser { get; set; }
+
+        /// <summary>Null until the first start decides whether the tour is owed.</summary>
+        [XmlElement("GuidedTourPending")]
+        public bool? GuidedTourPending { get; set; }
+
+        [XmlElement("GuidedTourWelcomeShown")]
+        public bool GuidedTourWelcomeShown { get; set; }
+
+        /// <summary>Hand-changed files the player chose to keep, per client.</summary>
+        [XmlArray("KeptHandChanged")]
+        [XmlArrayItem("File")]
+        public List<ClientMark> KeptHandChanged { get; set; } = new List<ClientMark>();
+
+        [XmlArray("ReturnedMods")]
+        [XmlArrayItem("Mod")]
+        public List<ClientMark> ReturnedMods { get; set; } = new List<ClientMark>();
+
+        [XmlElement("ParallelDownloads")]
+        public bool ParallelDownloads { get; set; }
+
+        [XmlElement("PresetsFolder")]
+        public string PresetsFolder { get; set; }
+
+        [XmlElement("ShowWhatsNew")]
+        public bool ShowWhatsNew { get; set; } = true;
+
+        [XmlElement("WhatsNewAppSeen")]
+        public string WhatsNewAppSeen { get; set; }
+
+        [XmlElement("WhatsNewModpackSeen")]
+        public string WhatsNewModpackSeen { get; set; }
     }
 }

@@ -25,6 +25,12 @@ namespace Calvomex.ModManager.Services
             ConfigPath = Path.Combine(DataDirectory, "Calvomex.WoTModManager.config");
         }
 
+        /// <summary>
+        /// The short language code the setup ran in ("pl", "cz"...), which it leaves beside the
+        /// data folder value; null when there is none.
+        /// </summary>
+        public static string InstallerLanguage => ReadSetting("InstallerLanguage");
+
         private static string FallbackConfigPath =>
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                          "Calvomex", "WoTModManager", "Calvomex.WoTModManager.config");
@@ -35,6 +41,12 @@ namespace Calvomex.ModManager.Services
         /// </summary>
         private static string ResolveDataDirectory()
         {
+            return ReadSetting("DataDir") ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+                                "Calvomex", "WoTModManager");
+        }
+
+        private static string ReadSetting(string name)
+        {
             try
             {
                 var subKey = @"Software\Calvomex\WoTModManager";
@@ -42,15 +54,14 @@ namespace Calvomex.ModManager.Services
                 {
                     using (var key = root.OpenSubKey(subKey))
                     {
-                        var value = key?.GetValue("DataDir") as string;
+                        var value = key?.GetValue(name) as string;
                         if (!string.IsNullOrWhiteSpace(value))
                             return value;
                     }
                 }
             }
             catch { }
-            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-                                "Calvomex", "WoTModManager");
+            return null;
         }
 
         /// <summary>

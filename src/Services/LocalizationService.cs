@@ -358,4 +358,23 @@ namespace Calvomex.ModManager.Services
             return dictionary;
         }
     }
+
+    /// <summary>One language the interface can be shown in, as the language picker lists it.</summary>
+    public class LanguageOption
+    {
+        public LanguageOption(string code, string displayName, string shortCode)
+        {
+            Code = code;
+            DisplayName = displayName;
+            ShortCode = shortCode;
+        }
+
+        /// <summary>Culture code, e.g. "pl-PL".</summary>
+        public string Code { get; }
+        public string DisplayName { get; }
+        /// <summary>The app's own short code, e.g. "pl", "cz", "jp".</summary>
+        public string ShortCode { get; }
+
+        public override string ToString() => DisplayName;
+    }
 }

@@ -1,13 +1,15 @@
 using System;
 using System.Runtime.InteropServices;
 using Microsoft.Win32;
-using Wpf = System.Windows;
 using WpfMedia = System.Windows.Media;
 using WpfPresentation = System.Windows.PresentationSource;
 using WpfInterop = System.Windows.Interop;
 
 namespace Calvomex.ModManager.Services.Diagnostics
 {
+    // Inside the namespace, so the alias does not clash with the Wpf namespace of WPF-UI.
+    using Wpf = System.Windows;
+
     // Which render path the app uses, and which screen its window is on, so a log says
     // which engine is in use and shows a move to another display.
     public static class RenderWatch
