@@ -334,6 +334,16 @@ namespace Calvomex.ModManager.Services
             return builder.Append('"').ToString();
         }
 
+        /// <summary>
+        /// The line a report carries instead of its archive when building the archive threw: which
+        /// error stopped it, so the report still says what went wrong.
+        /// </summary>
+        public static string ArchiveFailure(Exception exception)
+        {
+            return string.Format(Loc("Report.ArchiveFailed", "(The report archive could not be created: {0}. See the manager log.)"),
+                Diagnostics.ErrorClassifier.Describe(exception));
+        }
+
         private static string Loc(string key, string fallback)
         {
             // Falls back to the English text when there is no Application, the key is missing, or
