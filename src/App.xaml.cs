@@ -771,8 +771,8 @@ namespace Calvomex.ModManager
             finally
             {
                 CopyLogIfRequested();
-                splash?.Close();
                 Shutdown(exitCode);
+                splash?.Close();
             }
         }
 
