@@ -158,7 +158,7 @@ namespace Calvomex.ModManager.ViewModels
         public string Before { get; set; }
         public string After { get; set; }
         /// <summary>Set when the mod is known online, so its page can be opened from the review.</summary>
-        public Models.ModItem? Mod { get; set; }
+        public ModItem? Mod { get; set; }
         public string? ShowKey { get; set; }
         /// <summary>
         /// A row can be opened by its online mod or by a key alone.

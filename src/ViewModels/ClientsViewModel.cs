@@ -428,7 +428,7 @@ public class ClientsViewModel : ObservableObject
             client.IsDeleting = true;
             try
             {
-                await Task.Run(() => InstallService.UninstallAll(client.Path, clean: clean, cleanConfigs: cleanConfigs));
+                await Task.Run(() => InstallService.UninstallAll(client.Path, cleanInstall: clean, cleanConfigs: cleanConfigs));
             }
             catch (System.Exception ex)
             {
@@ -472,7 +472,7 @@ public class ClientsViewModel : ObservableObject
         {
             await Task.Run(() =>
             {
-                InstallService.UninstallAll(client.Path, progress: p =>
+                InstallService.UninstallAll(client.Path, report: p =>
                 {
                     // Invoke blocks the worker until each update has been applied on the UI
                     // thread.
@@ -480,7 +480,7 @@ public class ClientsViewModel : ObservableObject
                         dispatcher.Invoke(() => Update(p));
                     else
                         Update(p);
-                }, clean: clean, cleanConfigs: cleanConfigs);
+                }, cleanInstall: clean, cleanConfigs: cleanConfigs);
             });
         }
         catch (System.Exception ex)
