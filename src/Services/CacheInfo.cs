@@ -21,11 +21,14 @@ namespace Calvomex.ModManager.Services
         /// when the dir doesn't exist.
         /// </summary>
         public static long TotalBytes(string dataDirectory)
+            => Size(RootFor(dataDirectory));
+
+        /// <summary>Sum of bytes on disk under <paramref name="root"/>; 0 when it doesn't exist.</summary>
+        public static long Size(string root)
         {
             long total = 0;
             try
             {
-                string root = RootFor(dataDirectory);
                 if (!Directory.Exists(root)) return 0;
                 foreach (var f in Directory.EnumerateFiles(root, "*", SearchOption.AllDirectories))
                 {
@@ -41,6 +44,22 @@ namespace Calvomex.ModManager.Services
                 Logger.Warn("Cache scan failed", ex);
             }
             return total;
+        }
+
+        /// <summary>
+        /// Deletes <paramref name="root"/> with everything in it; the catalog mirror and packages come
+        /// down again when needed. A failure is logged and what could not go stays.
+        /// </summary>
+        public static void Clear(string root)
+        {
+            try
+            {
+                if (Directory.Exists(root)) Directory.Delete(root, true);
+            }
+            catch (Exception ex)
+            {
+                Logger.Warn("Cache clear failed", ex);
+            }
         }
     }
 }

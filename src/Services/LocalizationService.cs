@@ -59,9 +59,9 @@ namespace Calvomex.ModManager.Services
         /// <summary>
         /// The dictionary this service put into the application's resources. It is replaced in
         /// place on the next Apply, so its position among the other merged dictionaries stays the
-        /// same.
+        /// same. Held as object so this class also loads where WPF is absent (the tests, under Mono).
         /// </summary>
-        private static ResourceDictionary _activeDictionary;
+        private static object _activeDictionary;
         private static CultureInfo _windowsUiCulture;
 
         public static string LanguagesDirectory => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Languages");
@@ -259,7 +259,7 @@ namespace Calvomex.ModManager.Services
             // appended instead.
             if (_activeDictionary != null)
             {
-                int idx = merged.IndexOf(_activeDictionary);
+                int idx = merged.IndexOf((ResourceDictionary)_activeDictionary);
                 if (idx >= 0)
                     merged[idx] = newDict;
                 else

@@ -14,6 +14,9 @@ namespace Calvomex.ModManager.Services
         public bool Missing;
         public bool Ok = true;
         public string Error = string.Empty;
+        /// <summary>The catalog's ContentVersion and game version the last install recorded; empty when none.</summary>
+        public string Catalog = string.Empty;
+        public string CatalogGame = string.Empty;
         public List<string> SavedSelection;
         /// <summary>
         /// An empty saved list counts as no choice. Installed is then returned as the same list

@@ -33,21 +33,26 @@ namespace Calvomex.ModManager.Services
                 // Local time in round-trip form carries its UTC offset. Read, using RoundtripKind,
                 // therefore gets back a local DateTime.
                 configuration.Config.Options.LastUpdateCheck = DateTime.Now.ToString(StoredFormat, CultureInfo.InvariantCulture);
-
-                // The check may finish on a background thread; saving and notifying happen on the UI
-                // thread whenever there is one.
-                Dispatcher ui = Application.Current?.Dispatcher;
-                // BeginInvoke returns without waiting. An exception thrown while saving is caught
-                // inside SaveAndNotify, not by the catch below.
-                if (ui == null || ui.CheckAccess())
-                    SaveAndNotify(configuration);
-                else
-                    ui.BeginInvoke(new Action(() => SaveAndNotify(configuration)));
+                SaveOnUiThread(configuration);
             }
             catch (Exception exception)
             {
                 Logger.Warn("Could not record the update-check timestamp", exception);
             }
+        }
+
+        /// <summary>Apart from Record, so Record runs where WPF is absent (the tests, under Mono).</summary>
+        private static void SaveOnUiThread(ConfigurationService configuration)
+        {
+            // The check may finish on a background thread; saving and notifying happen on the UI
+            // thread whenever there is one.
+            Dispatcher ui = Application.Current?.Dispatcher;
+            // BeginInvoke returns without waiting. An exception thrown while saving is caught
+            // inside SaveAndNotify, not by the catch in Record.
+            if (ui == null || ui.CheckAccess())
+                SaveAndNotify(configuration);
+            else
+                ui.BeginInvoke(new Action(() => SaveAndNotify(configuration)));
         }
 
         private static void SaveAndNotify(ConfigurationService configuration)

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Calvomex.ModManager.Services.Catalog
 {
@@ -19,6 +20,11 @@ namespace Calvomex.ModManager.Services.Catalog
         /// </summary>
         public CatalogPackage Condition { get; } = new CatalogPackage();
         public List<CatalogFont> Fonts { get; } = new List<CatalogFont>();
+
+        /// <summary>
+        /// The mod ids the condition asks for (Requires and every RequiresAny alternative).
+        /// </summary>
+        public IEnumerable<string> ModIds => Condition.Requires.Concat(Condition.RequiresAny.SelectMany(ids => ids));
 
         /// <summary>
         /// True when the selected ids meet the condition, in which case the group's fonts are

@@ -146,4 +146,12 @@ public class CatalogMod
     public string NewSince { get; set; } = string.Empty;
     public List<CatalogLoc> Locs { get; } = new List<CatalogLoc>();
     public List<CatalogMod> Children { get; } = new List<CatalogMod>();
+    /// <summary>
+    /// In the active set and with a package or an action to lay down; a mod that only groups
+    /// others has nothing to install.
+    /// </summary>
+    public bool RunsWhenActive(ISet<string> activeIds)
+    {
+        return activeIds.Contains(Id) && (AllPackages().Any() || Actions.Count > 0);
+    }
 }

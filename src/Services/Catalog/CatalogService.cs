@@ -212,6 +212,24 @@ namespace Calvomex.ModManager.Services.Catalog
         }
 
         /// <summary>
+        /// The catalog for <paramref name="clientVersion"/>, fetched from the server when it answers,
+        /// otherwise read from the local mirror.
+        /// </summary>
+        public CatalogData LoadOrFetchCatalog(string clientVersion)
+        {
+            return LoadCatalog(clientVersion);
+        }
+
+        /// <summary>
+        /// Every load asks the server first (ETags only spare unchanged files), so a refresh is
+        /// always forced.
+        /// </summary>
+        public CatalogData GetCatalog(string clientVersion, bool forceRefresh)
+        {
+            return LoadCatalog(clientVersion);
+        }
+
+        /// <summary>
         /// Returns the newest listed version above gameVersion whose catalog URL differs from
         /// gameVersion's own. Versions sharing its URL are the same catalog. {"1.20":A, "1.21":A,
         /// "1.22":B} with "1.20" gives "1.22". Returns null when gameVersion is unlisted or does
@@ -755,7 +773,7 @@ namespace Calvomex.ModManager.Services.Catalog
                     : Path.GetDirectoryName(root) ?? root;
                 // The trailing backslash keeps a sibling such as "ServerX" from passing as inside
                 // "Server".
-                var prefix = mirrorRoot.TrimEnd('\\') + "\\";
+                var prefix = mirrorRoot.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                 if (!fullPath.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
                 {
                     Logger.Warn("Catalog path points outside the mirror and was refused: " + relative + " -> " + fullPath);
