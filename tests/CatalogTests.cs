@@ -59,7 +59,7 @@ namespace Calvomex.ModManager.Tests
         private static string Tag(byte[] body) => "\"" + Convert.ToBase64String(MD5.Create().ComputeHash(body)) + "\"";
 
         [Fact]
-        public void ServedCatalogIsAskedAgainWithItsETag()
+        public void ServedCatalogIsRevalidatedAndKeptForOffline()
         {
             using var data = TempDir.AsDataDirectory();
             LocalServer server = null;
@@ -86,6 +86,11 @@ namespace Calvomex.ModManager.Tests
                 Assert.Equal(first.ContentStamp, second.ContentStamp);
                 var configuration = server.Requests.Skip(firstRequests).Single(r => r.Url.AbsolutePath == "/1.24.0.1/Configuration");
                 Assert.Equal(Tag(File.ReadAllBytes(Path.Combine(Stub, "1.24.0.1", "Configuration"))), configuration.Headers["If-None-Match"]);
+
+                server.Dispose();
+                var offline = Load("1.24.0.1");
+                Assert.True(offline.Offline);
+                Assert.Equal(first.ContentStamp, offline.ContentStamp);
             }
         }
 
