@@ -902,6 +902,8 @@ public class ModItem : ObservableObject
         (_modInFlatMode ? 16 : 0) + (_atGroupLevel ? 10 : 32)
         + Depth * 22, 0, 0, 0);
     public bool IsDeactivated => IsUnavailable;
+    /// <summary>False for a mod the catalog switched off; the bell reports it as disabled.</summary>
+    public bool IsVisible => !IsUnavailable;
     public void NotifyDeactivated() => OnPropertyChanged(nameof(IsDeactivated));
 
     /// <summary>Descendant at any depth - the branch highlight should reach into expanded sub-categories.</summary>

@@ -534,6 +534,8 @@ public partial class ModsViewModel : ObservableObject
         OnPropertyChanged(nameof(ClearListVisibility));
         OnPropertyChanged(nameof(AddedVisibility));
         OnPropertyChanged(nameof(GoneVisibility));
+        OnPropertyChanged(nameof(BellGlyph));
+        OnPropertyChanged(nameof(BellGlyphSize));
         OnPropertyChanged(nameof(BubbleVisibility));
     }
 }

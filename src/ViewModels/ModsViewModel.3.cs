@@ -71,6 +71,8 @@ namespace Calvomex.ModManager.ViewModels
             OnPropertyChanged("CanClearList");
             OnPropertyChanged("MarkAllVisibility");
             OnPropertyChanged("ClearListVisibility");
+            OnPropertyChanged("BellGlyph");
+            OnPropertyChanged("BellGlyphSize");
             OnPropertyChanged("BubbleVisibility");
             OnPropertyChanged("AddedVisibility");
             OnPropertyChanged("GoneVisibility");

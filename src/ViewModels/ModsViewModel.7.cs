@@ -384,7 +384,7 @@ namespace Calvomex.ModManager.ViewModels
             RetryCatalogCommand = new RelayCommand(_ => RetryCatalogLoad());
             UndoCommand = new RelayCommand(_ => StepHistory(-1));
             RedoCommand = new RelayCommand(_ => StepHistory(1));
-            PlayCommand = new RelayCommand(_ => LaunchGame());
+            PlayCommand = new RelayCommand(_ => Play(null));
             ToggleSelectedPanelCommand = new RelayCommand(_ =>
             {
                 var options = _configuration.Config.Options;
@@ -392,8 +392,8 @@ namespace Calvomex.ModManager.ViewModels
                 _configuration.Save();
                 NotifySelectedPanelChanged();
             });
-            PlaySafeModeCommand = new RelayCommand(_ => LaunchGame("-safe"));
-            PlayDefaultGraphicsCommand = new RelayCommand(_ => LaunchGame("-rg"));
+            PlaySafeModeCommand = new RelayCommand(_ => Play("-safe"));
+            PlayDefaultGraphicsCommand = new RelayCommand(_ => Play("-rg"));
             ShowOutdatedOnlyCommand = new RelayCommand(_ =>
             {
                 // With nothing outdated left but an app component waiting, the button would otherwise just clear a
@@ -749,10 +749,10 @@ namespace Calvomex.ModManager.ViewModels
             // The base selection of this session, undo and redo start from here
             ResetSelectionHistory();
 
-            // This must run before RetireStarterPresets and RefreshPresets, which read
+            // This must run before SyncStarterPresets and RefreshPresets, which read
             // PresetsDirectory. Setting the choice also drops the cached folder.
             SetPresetsFolderChoice(_configuration.Config.Options.PresetsFolder);
-            RetireStarterPresets();
+            SyncStarterPresets();
             RefreshPresets();
             // Restore the last used preset by name, without applying it again
             var last = _configuration.Config.Options.LastPreset;

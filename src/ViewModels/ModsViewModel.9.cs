@@ -571,7 +571,7 @@ namespace Calvomex.ModManager.ViewModels
             Categories.Clear();
             BuildFromCatalog(catalog);
             RefreshReadyMadeSetups();
-            RetireStarterPresets();
+            SyncStarterPresets();
             ResetCategoryRail();
 
             // Falls back to the first category, even an unavailable one, when all of them are
@@ -744,8 +744,8 @@ namespace Calvomex.ModManager.ViewModels
                 // A selected branch mod gets its default child ticked.
                 foreach (var mod in AllMods().Where(mod => mod.IsSubCategory && mod.Id != null && selected.Contains(mod.Id)))
                 {
-                    // Ticked without marking a change, so restoring does not count as a user edit.
-                    mod.SelectDefaultDescendant(markChanged: false);
+                    // Only a radio child is picked; a plain branch gets nothing the selection did not hold.
+                    mod.SelectDefaultDescendant(inventMissing: false);
                 }
                 // This is taken after the default children are ticked, so it holds the same ids
                 // ReplaceCatalog later collects from the screen for its comparison.
