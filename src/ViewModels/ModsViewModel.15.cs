@@ -209,9 +209,9 @@ namespace Calvomex.ModManager.ViewModels
             {
                 var clientVersion = DetectActiveClientVersion();
                 var service = new CatalogService(_configuration);
-                // The download runs off the UI thread; the await then continues here to update the
-                // screen.
-                var fresh = await Task.Run(() => service.LoadOrFetchCatalog(clientVersion));
+                // The forced download runs off the UI thread; the await then continues here to update
+                // the screen.
+                var fresh = await Task.Run(() => service.GetCatalog(clientVersion, forceRefresh: true));
                 if (fresh != null)
                 {
                     ReplaceCatalog(fresh);

@@ -475,46 +475,6 @@ public partial class ModsViewModel : ObservableObject
 
     public RelayCommand RetryCatalogCommand { get; private set; } = null!;
 
-    private async void RetryCatalogLoad()
-    {
-        // This guards re-entry while a retry runs and does nothing once a catalog exists.
-        if (_retryingCatalog || !IsCatalogMissing) return;
-        _retryingCatalog = true;
-        IsBusy = true;
-        InstallStatus = Loc("Mods.CatalogRetrying", "Trying to reach the server...");
-        try
-        {
-            var clientVersion = DetectActiveClientVersion();
-            var service = new CatalogService(_configuration);
-            // The forced download runs off the UI thread; the await then continues here to update
-            // the screen.
-            var fresh = await Task.Run(() => service.GetCatalog(clientVersion, forceRefresh: true));
-            if (fresh != null)
-            {
-                ReplaceCatalog(fresh);
-                // Raised by hand because IsCatalogMissing reads _catalog and has no setter of its
-                // own.
-                OnPropertyChanged(nameof(IsCatalogMissing));
-                App.StartPreviewMirror(service, fresh, this);
-            }
-            else
-            {
-                SetNotice(Loc("Mods.CatalogFailedAgain", "Still no connection - the server could not be reached."), 6);
-            }
-        }
-        catch (Exception ex)
-        {
-            Logger.Error("Catalog retry failed", ex);
-        }
-        finally
-        {
-            IsBusy = false;
-            // The status line is cleared whether the retry worked or not.
-            InstallStatus = string.Empty;
-            _retryingCatalog = false;
-        }
-    }
-
     public string? NoticeText
     {
         get => _noticeText;

@@ -47,9 +47,6 @@ namespace Calvomex.ModManager.ViewModels
 
         public ObservableCollection<string> AvailablePresets { get; } = new ObservableCollection<string>();
         public ObservableCollection<PresetEntry> PresetEntries { get; } = new ObservableCollection<PresetEntry>();
-        public static bool IsShippedPreset(string name) => !string.IsNullOrEmpty(name) && ShippedPresets.Contains(name);
-        // Shipped presets that were written this run, by name
-        private readonly List<string> _refreshedPresets = new List<string>();
 
         // Selection history for undo and redo
         private readonly List<Dictionary<ModItem, bool>> _history = new List<Dictionary<ModItem, bool>>();
@@ -297,81 +294,6 @@ namespace Calvomex.ModManager.ViewModels
             }
         }
 
-        // Aggiorna i preset consegnati con l'app: gli stessi di sempre
-        // aggiornati e quelli nuovi, mai quelli dell'utente.
-        private void SyncStarterPresets()
-        {
-            OptionsConfig options = _configuration?.Config?.Options;
-            // Missing presets are handed over only when neither StarterPresetsGiven nor
-            // StarterPresetsDone is set.
-            bool handOver = options != null && !options.StarterPresetsGiven && !options.StarterPresetsDone;
-            // The marker says done only when nothing failed: a write that errors
-            // must leave the presets to be offered again at the next launch
-            bool complete = true;
-            try
-            {
-                Assembly mine = Assembly.GetExecutingAssembly();
-                int refreshed = 0;
-                foreach (string resource in mine.GetManifestResourceNames())
-                {
-                    // Content/Presets/<name>.xml
-                    int at = resource.IndexOf(".Presets.", StringComparison.Ordinal);
-                    if (at < 0 || !resource.EndsWith(".xml", StringComparison.OrdinalIgnoreCase)) continue;
-                    string name = resource.Substring(at + ".Presets.".Length);
-                    // This drops ".xml". For example, a resource ending ".Presets.Basic.xml"
-                    // yields "Basic".
-                    name = name.Substring(0, name.Length - 4);
-                    // Names that are empty or hold characters invalid in a file name are skipped
-                    // and not recorded as shipped.
-                    if (name.Length == 0 || name.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0) continue;
-                    // A name is recorded as shipped whether or not its file is written below, so
-                    // IsShippedPreset follows the resources, not the disk.
-                    ShippedPresets.Add(name);
-                    byte[] bytes;
-                    using (Stream stream = mine.GetManifestResourceStream(resource))
-                    using (MemoryStream buffer = new MemoryStream())
-                    {
-                        stream.CopyTo(buffer);
-                        bytes = buffer.ToArray();
-                    }
-                    string target = PresetPath(name);
-                    bool had = File.Exists(target);
-                    // Missing presets are back once per generation only: anything
-                    // deleted later stays deleted
-                    if (!had && !handOver) continue;
-                    // Identical files are not rewritten, so _refreshedPresets and the notice only
-                    // cover presets whose content really changed.
-                    if (had && SameContent(File.ReadAllBytes(target), bytes)) continue;
-                    Directory.CreateDirectory(PresetsDirectory);
-                    File.WriteAllBytes(target, bytes);
-                    _refreshedPresets.Add(name);
-                    refreshed++;
-                }
-                if (refreshed > 0) Logger.Info((handOver ? "Presets shipped with the app handed over: " : "Presets shipped with the app refreshed: ") + refreshed);
-            }
-            catch (Exception ex)
-            {
-                // Any exception aborts the remaining resources, and StarterPresetsGiven stays
-                // unset.
-                complete = false;
-                Logger.Error("Failed to refresh the presets shipped with the app", ex);
-            }
-            // Only closed when everything was written: otherwise offered again at
-            // the next launch
-            if (handOver && complete && options != null)
-            {
-                options.StarterPresetsGiven = true;
-                _configuration.Save();
-            }
-        }
-
-        private static bool SameContent(byte[] left, byte[] right)
-        {
-            // A null array or a length mismatch counts as different, so the file is rewritten.
-            if (left == null || right == null || left.Length != right.Length) return false;
-            for (int i = 0; i < left.Length; i++) if (left[i] != right[i]) return false;
-            return true;
-        }
 
         private void RefreshPresets()
         {
