@@ -233,12 +233,4 @@ namespace Calvomex.ModManager.Services
         private static string Grant(string path, string sid, string rights, bool recursive) =>
             $"icacls \"{path}\" /grant *{sid}{rights}" + (recursive ? " /T" : string.Empty) + " /C /Q";
     }
-
-    /// <summary>How a permission repair ended: done, refused at the Windows prompt, or not done.</summary>
-    public enum PermissionRepairOutcome
-    {
-        Fixed,
-        Declined,
-        Failed
-    }
 }

@@ -422,7 +422,6 @@ namespace Calvomex.ModManager.Services
             if (failures >= 3) Logger.Warn($"Parallel download stopped after {failures} failed files, the rest go one at a time");
         }
 
-        private sealed class PatchedFile { public string Target, Source, Kept; }
         private sealed class ZipListed { public string Name; public long Packed, Size; public uint Crc; public string Target; }
         private sealed class CleanCamoPlan
         {

@@ -7,7 +7,6 @@ using System.Text;
 using System.Threading;
 using System.Xml;
 using System.Xml.Linq;
-using Calvomex.ModManager.Services.Archive;
 using Calvomex.ModManager.Services.Catalog;
 
 namespace Calvomex.ModManager.Services {

@@ -9,9 +9,9 @@ namespace Calvomex.ModManager.Services;
 
 public partial class InstallService
 {
-    public InstallResult Apply(string clientPath, ICollection<string> desiredIds, bool cleanInstall,
-        Action<InstallProgress>? report, Func<bool>? canceled = null, bool forceReinstall = false,
-        bool cleanConfigs = false)
+    private InstallResult ApplyOnce(string clientPath, ICollection<string> desiredIds, bool cleanInstall,
+        Action<InstallProgress>? report, Func<bool>? canceled, bool forceReinstall,
+        bool cleanConfigs, Func<IList<RunningApps.RunningApp>, RunningAppChoice>? askRunningApps)
     {
         var result = new InstallResult();
         var selectedIds = new HashSet<string>(desiredIds ?? Array.Empty<string>(), StringComparer.OrdinalIgnoreCase);
@@ -34,7 +34,7 @@ public partial class InstallService
         // along with it. The selection stays what the user ticked, so the empty state survives
         // a restart.
         var activeIds = new HashSet<string>(selectedIds, StringComparer.OrdinalIgnoreCase);
-        foreach (var c in catalogMods.Where(RunsWhenActive)) activeIds.Add(c.Id);
+        foreach (var c in catalogMods.Where(mod => HasSelectedDescendant(mod, selectedIds))) activeIds.Add(c.Id);
         // The implicit payload only joins the active set when something is selected, so an empty
         // selection leaves it out.
         if (selectedIds.Count > 0 && ImplicitMod() is not null) activeIds.Add(ImplicitId);
@@ -62,6 +62,7 @@ public partial class InstallService
         }
 
         var manifest = LoadManifest(clientPath);
+        var recorded = ReadState(clientPath);
 
         // Every Start Menu shortcut any recorded mod owns. The manifest is the only record of
         // them, so it is collected before any entry leaves it.
@@ -100,6 +101,7 @@ public partial class InstallService
             StringComparer.OrdinalIgnoreCase);
 
         var activeMods = catalogMods.Where(mod => mod.RunsWhenActive(activeIds)).ToList();
+        var liveDeletes = LiveDeleteKeys(activeMods.Concat(selectedIds.Count > 0 ? new[] { ImplicitMod() } : Array.Empty<CatalogMod>()), selectedIds);
         // An empty version folder never marks the manifest stale. A stale manifest is handed to
         // every InstallReason call.
         var manifestStale = !string.IsNullOrEmpty(version)
@@ -117,7 +119,7 @@ public partial class InstallService
         var work = activeMods.Where(mod =>
         {
             var reason = InstallReason(mod, manifest, selectedIds, clientPath, cleanInstall,
-                forceReinstall, manifestStale, changedActionTargets, changedPatchPaths, relaidPaths);
+                forceReinstall, manifestStale, changedActionTargets, changedPatchPaths, relaidPaths, liveDeletes);
             if (reason is null) return false;
             reasons[mod.Id] = reason;
             return true;
@@ -130,7 +132,7 @@ public partial class InstallService
             if (selectedIds.Count > 0)
             {
                 var implicitReason = InstallReason(implicitMod, manifest, selectedIds, clientPath, cleanInstall,
-                    forceReinstall, manifestStale, changedActionTargets, changedPatchPaths, relaidPaths);
+                    forceReinstall, manifestStale, changedActionTargets, changedPatchPaths, relaidPaths, liveDeletes);
                 if (implicitReason is not null)
                 {
                     reasons[implicitMod.Id] = implicitReason;
@@ -163,7 +165,7 @@ public partial class InstallService
                 }
                 // A recorded mod contributes the contested files it actually owns. An unrecorded
                 // one falls back to the catalog's declared contested paths.
-                foreach (var path in manifest.TryGetValue(mod.Id, out var own) ? ContestedOnly(own.Files) : declaredContested)
+                foreach (var path in manifest.TryGetValue(mod.Id, out var own) ? ContestedOnly(own.Files, ContestedOnClient(version)) : declaredContested)
                 {
                     var normalized = NormalizeOwnedPath(path);
                     // Each relaid path keeps the lowest install order that lays it. For example,
@@ -182,7 +184,7 @@ public partial class InstallService
             {
                 if (planned.Contains(mod.Id)) return false;
                 var reason = InstallReason(mod, manifest, selectedIds, clientPath, cleanInstall,
-                    forceReinstall, manifestStale, changedActionTargets, changedPatchPaths, relaidPaths);
+                    forceReinstall, manifestStale, changedActionTargets, changedPatchPaths, relaidPaths, liveDeletes);
                 if (reason is null) return false;
                 reasons[mod.Id] = reason;
                 return true;
@@ -319,10 +321,10 @@ public partial class InstallService
 
         var customModsDir = Path.Combine(clientPath, CustomModsDirName);
         EnsureCustomModsFolder(customModsDir);
-        // A custom mod is reinstalled only when forced, when it has no entry yet, or when its
-        // fingerprint changed.
+        // A custom mod is reinstalled only when forced, when it has no entry yet, when its
+        // fingerprint changed or when a file it laid is gone.
         var customItems = BuildCustomItems(customModsDir, version)
-            .Where(item => forceReinstall || !manifest.TryGetValue(item.Id, out var entry) || entry.Package != item.Fingerprint)
+            .Where(item => CustomNeedsInstall(item, clientPath, manifest, forceReinstall))
             .ToList();
 
         // One install is one unit of work - the catalog pass and the custom mods after it belong
@@ -475,7 +477,7 @@ public partial class InstallService
         // A canceled run skips the action phase and the custom mods.
         if (!result.Canceled)
             ApplyActionPhase(clientPath, actionInstaller, manifest, result, changedActionTargets, installedThisRun,
-                failedModIds, writtenThisPass, contestedClaims, report, canceled);
+                failedModIds, writtenThisPass, contestedClaims, report, canceled, writtenThisPass);
         if (!result.Canceled) ApplyCustomMods(clientPath, version, customItems, manifest, result, report, canceled, work.Count, totalItems);
 
         if (rollbackDir is not null)
@@ -509,7 +511,8 @@ public partial class InstallService
         // Blocked ids that were installed, and ids greyed out this run, are saved back into the
         // selection. The user's ticks survive even though these mods were not installed.
         var survivors = installedSelection.Where(blocked.Contains).Concat(greyedOut);
-        SaveManifest(clientPath, manifest, selectedIds.Concat(survivors));
+        SaveManifest(clientPath, manifest, selectedIds.Concat(survivors), recorded.ConfigsChecked, version,
+            _catalog?.ContentVersion, _catalog?.GameVersion, recorded.ModHubBlock);
         RefreshVersionStamp(clientPath, manifest);
         TryClearGameDataCache(clientPath);
 

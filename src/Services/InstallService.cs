@@ -13,7 +13,6 @@ using System.Xml;
 using System.Xml.Linq;
 using Calvomex.ModManager.Services.Catalog;
 using Calvomex.ModManager.Services.Http;
-using Calvomex.ModManager.Services.Localization;
 using Microsoft.Win32;
 using SharpCompress.Archives;
 using SharpCompress.Common;

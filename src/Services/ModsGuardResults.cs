@@ -1,6 +1,5 @@
 using Calvomex.ModManager.Models;
 using Calvomex.ModManager.Services.Catalog;
-using Calvomex.ModManager.ViewModels;
 
 namespace Calvomex.ModManager.Services
 {
