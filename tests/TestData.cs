@@ -10,6 +10,13 @@ namespace Calvomex.ModManager.Tests
     {
         public string Path { get; } = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "cmx-" + Guid.NewGuid().ToString("N"));
 
+        // pack: URIs (LocalizationService names its strings so) parse once WPF has registered the scheme;
+        // under Mono there is no WPF to do it.
+        static TempDir()
+        {
+            if (!UriParser.IsKnownScheme("pack")) UriParser.Register(new GenericUriParser(GenericUriParserOptions.GenericAuthority), "pack", -1);
+        }
+
         public TempDir() { Directory.CreateDirectory(Path); }
 
         public string File(string relative, string text)

@@ -41,7 +41,7 @@ namespace Calvomex.ModManager.Services
         public Dictionary<string, List<ClientRestore>> RestoreByMod { get; } =
             new Dictionary<string, List<ClientRestore>>(StringComparer.OrdinalIgnoreCase);
         public List<KeyValuePair<string, string>> RebasedClient { get; } = new List<KeyValuePair<string, string>>();
-        public List<string> DeletedFiles { get; } = new List<string>();
+        public List<KeyValuePair<string, string>> DeletedFiles { get; } = new List<KeyValuePair<string, string>>();
         public List<string> Errors { get; } = new List<string>();
         public List<string> FailureTags { get; } = new List<string>();
     }

@@ -18,6 +18,10 @@ namespace Calvomex.ModManager.Services
         public string Catalog = string.Empty;
         public string CatalogGame = string.Empty;
         public List<string> SavedSelection;
+        /// <summary>The config check round the manifest records; 0 when none.</summary>
+        public int ConfigsChecked;
+        /// <summary>The ModHub block as read, copied through on the next save.</summary>
+        public System.Xml.Linq.XElement ModHubBlock;
         /// <summary>
         /// An empty saved list counts as no choice. Installed is then returned as the same list
         /// instance, so changes made through Selection change Installed.
