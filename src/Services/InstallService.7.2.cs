@@ -160,7 +160,7 @@ public partial class InstallService
     /// <summary>Whether a manifest-recorded executable is a mod's helper utility rather than the game.</summary>
     private static bool IsHelperExecutable(string file)
     {
-        var name = Path.GetFileNameWithoutExtension(file) ?? string.Empty;
+        var name = Path.GetFileName(file) ?? string.Empty;
         return HelperExecutableNames.Any(helper => name.StartsWith(helper, StringComparison.OrdinalIgnoreCase));
     }
 
