@@ -16,5 +16,9 @@ namespace Calvomex.ModManager.Models
         /// </summary>
         [XmlText]
         public string Id { get; set; }
+
+        /// <summary>Set once the player has seen the mark (a returned mod opened from the bell).</summary>
+        [XmlAttribute("Seen")]
+        public bool Seen { get; set; }
     }
 }

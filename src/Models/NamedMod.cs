@@ -3,7 +3,8 @@ using System.Xml.Serialization;
 namespace Calvomex.ModManager.Models
 {
     /// <summary>
-    /// Stored as a Mod element under KnownModNames, with Id and Name as attributes.
+    /// Stored as a Mod element under KnownModNames, with Id, Name and the client it was seen on as
+    /// attributes.
     /// </summary>
     public class NamedMod
     {
@@ -12,5 +13,8 @@ namespace Calvomex.ModManager.Models
 
         [XmlAttribute("Name")]
         public string Name { get; set; }
+
+        [XmlAttribute("Client")]
+        public string Client { get; set; }
     }
 }

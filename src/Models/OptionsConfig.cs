@@ -155,11 +155,12 @@ namespace Calvomex.ModManager.Models
         public List<RemovedMod> RemovedMods { get; set; } = new List<RemovedMod>();
 
         /// <summary>
-        /// Each entry is saved as a bare string in its own Id element.
+        /// Each entry is saved as the mod id in its own Id element, with the client as an
+        /// attribute.
         /// </summary>
         [XmlArray("AnnouncedGone")]
         [XmlArrayItem("Id")]
-        public List<string> AnnouncedGone { get; set; } = new List<string>();
+        public List<ClientMark> AnnouncedGone { get; set; } = new List<ClientMark>();
 
         [XmlElement("ReportContact")]
         public string ReportContact { get; set; } = "";

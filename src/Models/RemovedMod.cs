@@ -3,7 +3,8 @@ using System.Xml.Serialization;
 namespace Calvomex.ModManager.Models
 {
     /// <summary>
-    /// Stored as a Mod element under RemovedMods, with all three values as attributes.
+    /// Stored as a Mod element under RemovedMods, with every value as an attribute. Client is the
+    /// game folder the mod went missing from; Seen is set once the bell showed it.
     /// </summary>
     public class RemovedMod
     {
@@ -15,5 +16,11 @@ namespace Calvomex.ModManager.Models
 
         [XmlAttribute("Reason")]
         public string Reason { get; set; }
+
+        [XmlAttribute("Client")]
+        public string Client { get; set; }
+
+        [XmlAttribute("Seen")]
+        public bool Seen { get; set; }
     }
 }

@@ -30,6 +30,7 @@ namespace Calvomex.ModManager.Services
             public string SelectionPreset;
 
             public bool IsEmpty => Selection == null && Presets.Count == 0;
+            public int SelectionCount => Selection?.Elements("Mod").Count() ?? 0;
         }
 
         public static string FileExtension

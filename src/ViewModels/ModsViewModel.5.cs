@@ -705,7 +705,7 @@ namespace Calvomex.ModManager.ViewModels
                     return;
                 }
 
-                if (outcome == App.UpdateCheckOutcome.NoneAvailable)
+                if (outcome == App.UpdateCheckOutcome.UpToDate)
                 {
                     // the banners were false alarms: nothing newer exists
                     Logger.Info("The server offers no newer app any more - updating the mods");
