@@ -1,11 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Net;
 using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Windows;
+using System.Xml.Linq;
 
 namespace Calvomex.ModManager.Services
 {
@@ -332,6 +334,38 @@ namespace Calvomex.ModManager.Services
             }
 
             return builder.Append('"').ToString();
+        }
+
+        /// <summary>
+        /// Zips the logs of <paramref name="logFolder"/>, the settings file and the current
+        /// selection into the temp folder for a report, and returns the zip's path. A log still
+        /// open for writing is read as it stands; a missing file is left out.
+        /// </summary>
+        public static string BuildArchive(string logFolder, string configPath, XDocument selection)
+        {
+            var path = Path.Combine(Path.GetTempPath(),
+                "report_" + DateTime.Now.ToString("yyyyMMdd_HHmmss", System.Globalization.CultureInfo.InvariantCulture) + ".zip");
+            using (var zip = new ZipArchive(new FileStream(path, FileMode.Create), ZipArchiveMode.Create))
+            {
+                if (!string.IsNullOrEmpty(logFolder) && Directory.Exists(logFolder))
+                    foreach (var log in Directory.GetFiles(logFolder, "*.log"))
+                        AddFile(zip, log);
+                AddFile(zip, configPath);
+                if (selection != null)
+                    using (var stream = zip.CreateEntry("selection.wotpreset").Open())
+                        selection.Save(stream);
+            }
+            Logger.Info("Report archive built: " + path);
+            return path;
+        }
+
+        private static void AddFile(ZipArchive zip, string path)
+        {
+            if (string.IsNullOrEmpty(path) || !File.Exists(path))
+                return;
+            using (var source = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+            using (var target = zip.CreateEntry(Path.GetFileName(path)).Open())
+                source.CopyTo(target);
         }
 
         /// <summary>

@@ -6,7 +6,6 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
-using Calvomex.ModManager.Helpers;
 using Calvomex.ModManager.Models;
 using Calvomex.ModManager.Services;
 using Calvomex.ModManager.Services.Catalog;

@@ -9,8 +9,6 @@ using System.Windows;
 using System.Windows.Threading;
 using Calvomex.ModManager.Services;
 using Calvomex.ModManager.Services.Catalog;
-using Calvomex.ModManager.Services.Realm;
-using Calvomex.ModManager.Services.Scan;
 using Calvomex.ModManager.Views;
 using MessageBox = System.Windows.MessageBox;
 using MessageBoxButton = System.Windows.MessageBoxButton;

@@ -8,7 +8,6 @@ using System.Windows.Data;
 using System.Windows.Threading;
 using Ookii.Dialogs.Wpf;
 using Calvomex.ModManager.Models;
-using Calvomex.ModManager.Properties;
 using Calvomex.ModManager.Services;
 using Catalog = Calvomex.ModManager.Services.Catalog;
 using Calvomex.ModManager.Views;
