@@ -1,0 +1,144 @@
+using Calvomex.ModManager.Models;
+using Calvomex.ModManager.Services;
+using Calvomex.ModManager.Services.Catalog;
+
+namespace Calvomex.ModManager.Tests
+{
+    /// <summary>
+    /// The unattended install (/SILENT /DIR= /PRESET=) and the uninstaller's --uninstall-mods, through the calls App
+    /// makes with its arguments, on a copy of stubs/catalog (game version 1.24.0.1).
+    /// </summary>
+    [Collection("data folder")]
+    public class UnattendedInstallTests
+    {
+        private const string Version = "1.24.0.1";
+
+        private static string FindStub(string from) =>
+            Directory.Exists(Path.Combine(from, "stubs", "catalog")) ? Path.Combine(from, "stubs", "catalog") : FindStub(Path.GetDirectoryName(from.TrimEnd('/', '\\')));
+
+        // The stub catalog copied to <data>/server and named in brand.override.xml; gives its Configuration file.
+        private static string Server(TempDir data)
+        {
+            var stub = FindStub(AppDomain.CurrentDomain.BaseDirectory);
+            var server = Path.Combine(data.Path, "server");
+            foreach (var file in Directory.GetFiles(stub, "*", SearchOption.AllDirectories))
+            {
+                var copy = Path.Combine(server, file.Substring(stub.Length + 1));
+                Directory.CreateDirectory(Path.GetDirectoryName(copy));
+                File.Copy(file, copy);
+            }
+            var root = Path.Combine(server, "root.xml");
+            File.WriteAllText(root, File.ReadAllText(root).Replace("http://127.0.0.1:8080", server));
+            Brand.LoadOverrides(data.File("brand.override.xml", "<BrandOverride><RootConfigUrl>" + root + "</RootConfigUrl></BrandOverride>"));
+            return Path.Combine(server, Version, "Configuration");
+        }
+
+        private static ConfigurationService Settings()
+        {
+            var configuration = new ConfigurationService();
+            configuration.Load();
+            return configuration;
+        }
+
+        private static string Client(TempDir data, string name)
+        {
+            data.File(name + "/WorldOfTanks.exe", "");
+            data.File(name + "/version.xml", "<version.xml><version> v." + Version + " #1180</version></version.xml>");
+            return Path.Combine(data.Path, name);
+        }
+
+        private static string[] ModFiles(string client) =>
+            new[] { "res_mods", "mods" }.Where(f => Directory.Exists(Path.Combine(client, f)))
+                .SelectMany(f => Directory.GetFiles(Path.Combine(client, f), "*", SearchOption.AllDirectories)).ToArray();
+
+        private static List<string> Resolve(CatalogData catalog, string preset) =>
+            CommandLine.ResolvePresetIds(catalog, preset, "en-US", error => throw new Exception(error));
+
+        [Fact]
+        public void PresetFileOnTheCommandLineIsInstalledIntoTheDirFolder()
+        {
+            using var data = TempDir.AsDataDirectory();
+            Server(data);
+            var preset = data.File("friends.wotpreset", "<Preset Game=\"WoT\"><Mod Id=\"crosshair\">Plain crosshair</Mod><Mod>Sounds</Mod></Preset>");
+            var cli = CommandLine.ParseCommandLine(new[] { "/VERYSILENT", "/DIR=\"" + Client(data, "game") + "\"", "/PRESET=\"" + preset + "\"" });
+
+            var client = GameClientService.FromFolder(cli.Dir).Path;
+            var catalog = new CatalogService(Settings()).LoadCatalog(InstallService.DetectVersionFolder(client));
+            var result = new InstallService(catalog).Apply(client, Resolve(catalog, cli.Preset), false, p => { }, null);
+
+            Assert.Empty(result.Errors);
+            Assert.Equal(new[] { "crosshair", "sounds" }, InstallService.InstalledIds(client).OrderBy(id => id));
+        }
+
+        [Fact]
+        public void PresetSelectsOnlyEnabledModsThatInstallSomething()
+        {
+            using var data = TempDir.AsDataDirectory();
+            var configuration = Server(data);
+            File.WriteAllText(configuration, File.ReadAllText(configuration)
+                .Replace("<Mod Id=\"minimap_zoom\"", "<Mod Id=\"minimap_zoom\" Enabled=\"false\"")
+                .Replace("<Mod Id=\"sounds\"", "<Mod Id=\"note\" Author=\"Stub\"/><Mod Id=\"sounds\""));
+            var catalog = new CatalogService(Settings()).LoadCatalog(Version);
+            var preset = data.File("old.wotpreset", "<Preset><Mod Id=\"minimap_zoom\"/><Mod Id=\"note\"/><Mod>Minimap</Mod><Mod>Long gone mod</Mod></Preset>");
+
+            Assert.Equal(new[] { "minimap" }, Resolve(catalog, preset));
+        }
+
+        [Fact]
+        public void PresetThatCannotBeUsedIsRefusedWithTheReason()
+        {
+            using var data = TempDir.AsDataDirectory();
+            Server(data);
+            var catalog = new CatalogService(Settings()).LoadCatalog(Version);
+            var errors = new List<string>();
+            var presets = new[]
+            {
+                "no preset named so " + Guid.NewGuid(),
+                data.File("ships.wotpreset", "<Preset Game=\"WoWS\"><Mod Id=\"crosshair\"/></Preset>"),
+                data.File("gone.wotpreset", "<Preset Game=\"WoT\"><Mod Id=\"gone\"/></Preset>"),
+                data.File("cut.wotpreset", "<Preset Game=\"WoT\"><Mod Id=\"cross")
+            };
+
+            Assert.All(presets, preset => Assert.Null(CommandLine.ResolvePresetIds(catalog, preset, "en-US", errors.Add)));
+            Assert.Equal(new[] { "Preset not found", "This preset was saved for a different game (WoWS)", "Preset matched no mods of the current catalog", "Preset file could not be read" },
+                errors.Select(error => error.Split(':')[0]));
+        }
+
+        [Fact]
+        public void DamagedInstalledListIsUnreadableNotEmpty()
+        {
+            using var data = TempDir.AsDataDirectory();
+            var client = Client(data, "game");
+            data.File("game/" + InstallService.ManifestFileName, "<Installed><Mod Id=\"crosshair\"");
+
+            Assert.Equal(ManifestSelectionSource.Unreadable, InstallService.ReadSelectionIds(client, out _));
+            Assert.False(InstallService.ReadState(client).Ok);
+        }
+
+        [Fact]
+        public void UninstallModsEmptiesEveryClientTheSettingsKnow()
+        {
+            using var data = TempDir.AsDataDirectory();
+            Server(data);
+            var eu = Client(data, "eu");
+            var na = Client(data, "na");
+            var settings = Settings();
+            settings.Config.Clients.Add(new ClientConfig { Path = eu, IsActive = true, Source = "Manual" });
+            settings.Config.Clients.Add(new ClientConfig { Path = na, Source = "Manual" });
+            settings.Save();
+            var catalog = new CatalogService(settings).LoadCatalog(Version);
+            new InstallService(catalog).Apply(eu, new[] { "crosshair" }, false, p => { }, null);
+            new InstallService(catalog).Apply(na, new[] { "minimap", "sounds" }, false, p => { }, null);
+            var installed = new[] { eu, na }.Sum(client => InstallService.InstalledIds(client).Count);
+
+            var saved = Settings();
+            foreach (ClientConfig client in saved.Config.Clients)
+                InstallService.UninstallAll(client.Path, null, saved.Config.Options.CleanInstall,
+                    Brand.HasModConfigs && saved.Config.Options.CleanInstallConfigs);
+
+            Assert.Equal(3, installed);
+            Assert.All(new[] { eu, na }, client => Assert.Empty(ModFiles(client)));
+            Assert.All(new[] { eu, na }, client => Assert.Empty(InstallService.InstalledIds(client)));
+        }
+    }
+}
