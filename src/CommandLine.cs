@@ -104,7 +104,7 @@ namespace Calvomex.ModManager
                 var ids = new HashSet<string>(entries.Select(e => (string)e.Attribute("Id")).Where(v => !string.IsNullOrEmpty(v)), StringComparer.OrdinalIgnoreCase);
                 var names = new HashSet<string>(entries.Where(e => string.IsNullOrEmpty((string)e.Attribute("Id")))
                     .Select(e => e.Value).Where(v => !string.IsNullOrEmpty(v)), StringComparer.OrdinalIgnoreCase);
-                string lang = LocalizationService.ShortCodeFor(language);
+                string lang = language;
                 var matched = new List<string>();
                 foreach (CatalogMod mod in catalog.Categories
                     .SelectMany(c => c.Groups)

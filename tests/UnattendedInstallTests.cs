@@ -52,14 +52,14 @@ namespace Calvomex.ModManager.Tests
                 .SelectMany(f => Directory.GetFiles(Path.Combine(client, f), "*", SearchOption.AllDirectories)).ToArray();
 
         private static List<string> Resolve(CatalogData catalog, string preset) =>
-            CommandLine.ResolvePresetIds(catalog, preset, "en-US", error => throw new Exception(error));
+            CommandLine.ResolvePresetIds(catalog, preset, "pl-PL", error => throw new Exception(error));
 
         [Fact]
         public void PresetFileOnTheCommandLineIsInstalledIntoTheDirFolder()
         {
             using var data = TempDir.AsDataDirectory();
             Server(data);
-            var preset = data.File("friends.wotpreset", "<Preset Game=\"WoT\"><Mod Id=\"crosshair\">Plain crosshair</Mod><Mod>Sounds</Mod></Preset>");
+            var preset = data.File("friends.wotpreset", "<Preset Game=\"WoT\"><Mod Id=\"crosshair\">Plain crosshair</Mod><Mod>Dźwięki</Mod></Preset>");
             var cli = CommandLine.ParseCommandLine(new[] { "/VERYSILENT", "/DIR=\"" + Client(data, "game") + "\"", "/PRESET=\"" + preset + "\"" });
 
             var client = GameClientService.FromFolder(cli.Dir).Path;
