@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
@@ -158,6 +157,10 @@ public class SettingsViewModel : ObservableObject
     public bool CatalogUnavailable { get; private set; }
     public InstalledCatalog CatalogInstalled { get; private set; } = InstalledCatalog.Unknown;
 
+    /// <summary>The mods list installed against the server's, as one line.</summary>
+    public string ModsVersionText =>
+        CatalogVersionText.About(CatalogInstalled, CatalogContentVersion, CatalogGameVersion, CatalogUnavailable, Loc);
+
     /// <summary>Null until a version check has finished once.</summary>
     public DateTime? LastUpdateCheck => UpdateCheckStamp.Read(_configuration);
 
@@ -307,12 +310,14 @@ public class SettingsViewModel : ObservableObject
         OnPropertyChanged(nameof(CatalogContentVersion));
         OnPropertyChanged(nameof(CatalogGameVersion));
         OnPropertyChanged(nameof(CatalogUnavailable));
+        OnPropertyChanged(nameof(ModsVersionText));
     }
 
     public void SetInstalledCatalog(InstalledCatalog installed)
     {
         CatalogInstalled = installed;
         OnPropertyChanged(nameof(CatalogInstalled));
+        OnPropertyChanged(nameof(ModsVersionText));
     }
 
     public void SetChangelog(List<CatalogUpdateEntry> entries)
@@ -362,37 +367,15 @@ public class SettingsViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Zips the session log, the previous one, the settings file and the current selection into
-    /// the temp folder for a problem report. Runs off the UI thread; the selection is read on it.
+    /// Zips the logs, the settings file and the current selection into the temp folder for a
+    /// problem report. Runs off the UI thread; the selection is read on it.
     /// </summary>
     public string BuildDiagnosticArchive()
     {
-        string path = Path.Combine(Path.GetTempPath(),
-            "report_" + DateTime.Now.ToString("yyyyMMdd_HHmmss", System.Globalization.CultureInfo.InvariantCulture) + ".zip");
         var dispatcher = Application.Current?.Dispatcher;
         XDocument selection = GetPresetSnapshot is null ? null
             : dispatcher is null || dispatcher.CheckAccess() ? GetPresetSnapshot() : dispatcher.Invoke(GetPresetSnapshot);
-        using (var zip = ZipFile.Open(path, ZipArchiveMode.Create))
-        {
-            AddFile(zip, Logger.LogPath, Path.GetFileName(Logger.LogPath ?? string.Empty));
-            AddFile(zip, Logger.PreviousLogPath, Path.GetFileName(Logger.PreviousLogPath ?? string.Empty));
-            AddFile(zip, _configuration.ConfigPath, Path.GetFileName(_configuration.ConfigPath));
-            if (selection is not null)
-                using (var stream = zip.CreateEntry("selection.wotpreset").Open())
-                    selection.Save(stream);
-        }
-        Logger.Info("Report archive built: " + path);
-        return path;
-    }
-
-    /// <summary>Adds a file that may still be open for writing; a missing one is left out.</summary>
-    private static void AddFile(ZipArchive zip, string path, string name)
-    {
-        if (string.IsNullOrEmpty(path) || !File.Exists(path))
-            return;
-        using var source = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
-        using var target = zip.CreateEntry(name).Open();
-        source.CopyTo(target);
+        return ProblemReportService.BuildArchive(Path.GetDirectoryName(Logger.LogPath), _configuration.ConfigPath, selection);
     }
 
     // ----- Page actions -----
