@@ -47,7 +47,10 @@ namespace Calvomex.ModManager.Tests
             dir.File("SteamLibrary/steamapps/appmanifest_1407200.acf", "\"AppState\"\n{\n\t\"appid\"\t\t\"1407200\"\n\t\"installdir\"\t\t\"World of Tanks\"\n}\n");
             var client = Client(dir, "SteamLibrary/steamapps/common/World of Tanks");
             using (var key = Registry.CurrentUser.CreateSubKey(@"Software\Valve\Steam"))
+            {
                 key.SetValue("SteamPath", Path.Combine(dir.Path, "Steam").Replace('\\', '/'));
+                key.Flush();
+            }
             try
             {
                 var found = Assert.Single(GameClientService.Detect(), c => c.Source == "Steam");
@@ -58,6 +61,7 @@ namespace Calvomex.ModManager.Tests
             {
                 using var key = Registry.CurrentUser.OpenSubKey(@"Software\Valve\Steam", true);
                 key.DeleteValue("SteamPath");
+                key.Flush();
             }
         }
 

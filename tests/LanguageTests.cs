@@ -19,6 +19,7 @@ namespace Calvomex.ModManager.Tests
             using var key = Registry.CurrentUser.CreateSubKey(@"Software\Calvomex\WoTModManager");
             if (code == null) key.DeleteValue("InstallerLanguage", false);
             else key.SetValue("InstallerLanguage", code);
+            key.Flush();
         }
 
         [Fact]

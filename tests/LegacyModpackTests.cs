@@ -32,6 +32,7 @@ namespace Calvomex.ModManager.Tests
             using var key = Registry.CurrentUser.CreateSubKey(Entry);
             key.SetValue("InstallLocation", game + "\\");
             key.SetValue("Inno Setup: Selected Components", components);
+            key.Flush();
             return game;
         }
 

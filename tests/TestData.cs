@@ -36,7 +36,10 @@ namespace Calvomex.ModManager.Tests
         {
             var dir = new TempDir();
             using (var key = Registry.CurrentUser.CreateSubKey(@"Software\Calvomex\WoTModManager"))
+            {
                 key.SetValue("DataDir", dir.Path);
+                key.Flush();
+            }
             return dir;
         }
     }
