@@ -695,6 +695,10 @@ namespace Calvomex.ModManager
                 if (result.Errors.Count > 0)
                 { CliError("Install finished with " + result.Errors.Count + " error(s) - see the log. First: " + result.Errors[0]); exitCode = 4; return; }
                 Logger.Info("Command-line install finished: " + result.Installed + " installed, " + result.Removed + " removed");
+                // Counted only when something changed, capped so a slow request cannot hold up the exit.
+                if (result.Installed > 0 || result.Removed > 0)
+                    await Task.WhenAny(StatsService.SendInstallComplete(Configuration, result.Installed),
+                        Task.Delay(TimeSpan.FromMilliseconds(3500)));
             }
             catch (Exception ex)
             {
