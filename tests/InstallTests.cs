@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO.Compression;
 using System.Security.Cryptography;
 using Calvomex.ModManager.Services;
@@ -72,6 +73,28 @@ namespace Calvomex.ModManager.Tests
             File.WriteAllText(configuration, text.Substring(0, start) + file + text.Substring(text.IndexOf('"', start)));
         }
 
+        // Mods (each "id|file" or "id|file|order", or a whole <Mod> element) in a category of their own, and any
+        // other catalog element, added to the catalog.
+        private static void AddToCatalog(string catalogFolder, string extra, params string[] mods)
+        {
+            var configuration = Path.Combine(catalogFolder, "Configuration");
+            var xml = string.Concat(mods.Select(mod => mod.StartsWith("<") ? mod : ModElement(mod.Split('|'))));
+            File.WriteAllText(configuration, File.ReadAllText(configuration).Replace("</Catalog>",
+                extra + "<Category Id=\"more\"><Group Id=\"more\">" + xml + "</Group></Category></Catalog>"));
+        }
+
+        private static string ModElement(string[] parts) =>
+            "<Mod Id=\"" + parts[0] + "\" Author=\"Stub\" File=\"" + parts[1] + "\"" + (parts.Length > 2 ? " InstallOrder=\"" + parts[2] + "\"" : "") + "/>";
+
+        private static byte[] ZipBytes(string entry, byte[] content)
+        {
+            using var memory = new MemoryStream();
+            using (var zip = new ZipArchive(memory, ZipArchiveMode.Create, true))
+            using (var stream = zip.CreateEntry(entry).Open())
+                stream.Write(content, 0, content.Length);
+            return memory.ToArray();
+        }
+
         [Fact]
         public void TwoModsLandInTheVersionFoldersAndTheManifestGivesThemBack()
         {
@@ -83,6 +106,7 @@ namespace Calvomex.ModManager.Tests
 
             Assert.Empty(result.Errors);
             Assert.Equal(2, result.Installed);
+            Assert.Equal(new[] { "crosshair", "sounds" }, result.InstalledIds.OrderBy(id => id));
             Assert.True(File.Exists(InClient(client, @"res_mods\1.24.0.1\gui\crosshair_stub.xml")));
             Assert.True(File.Exists(InClient(client, @"mods\1.24.0.1\stub.sounds.wotmod")));
             Assert.True(File.Exists(Path.Combine(client, InstallService.ManifestFileName)));
@@ -291,6 +315,263 @@ namespace Calvomex.ModManager.Tests
             Apply(catalog, client, "crosshair");
 
             Assert.Equal("Stub Sans", Assert.Single(new InstallService(catalog).MissingFonts(client)).Name);
+        }
+
+        [Fact]
+        public void CleanCamoUpdateIsPatchedFromTheInstalledFileInsteadOfDownloaded()
+        {
+            using var data = TempDir.AsDataDirectory();
+            var first = new byte[65536];
+            new Random(7).NextBytes(first);
+            var tail = System.Text.Encoding.ASCII.GetBytes("second version");
+            var second = first.Take(60000).Concat(tail).ToArray();
+            // copy 60000 bytes from offset 0 (0x46: one-byte offset, two-byte length), the new tail, the end mark
+            var delta = new byte[] { 0x72, 0x73, 0x02, 0x36, 0x46, 0, 0xEA, 0x60, (byte)tail.Length }.Concat(tail).Concat(new byte[] { 0 }).ToArray();
+            var files = new Dictionary<string, byte[]>
+            {
+                ["/camo_hd_v1.wotmod"] = ZipBytes("mods/version/camo.wotmod", first),
+                ["/camo_hd_v2.wotmod"] = ZipBytes("mods/version/camo.wotmod", second),
+                ["/patches/camo_hd_1_2.zip"] = ZipBytes("mods/version/camo.wotmod.delta", delta)
+            };
+            using var server = new LocalServer(context =>
+            {
+                if (!files.TryGetValue(context.Request.Url.AbsolutePath, out var body)) LocalServer.Send(context, new byte[0], 404);
+                else if (context.Request.HttpMethod == "HEAD") { context.Response.ContentLength64 = body.Length; context.Response.Close(); }
+                else if (context.Request.Headers["Range"] is string range)
+                {
+                    // "bytes=-N" is the last N bytes, "bytes=S-" and "bytes=S-E" from S on
+                    var ends = range.Substring(6).Split('-');
+                    var from = ends[0] == "" ? Math.Max(0, body.Length - int.Parse(ends[1])) : int.Parse(ends[0]);
+                    var to = ends[0] == "" || ends[1] == "" ? body.Length - 1 : Math.Min(body.Length - 1, int.Parse(ends[1]));
+                    LocalServer.Send(context, body.Skip(from).Take(to - from + 1).ToArray(), 206);
+                }
+                else LocalServer.Send(context, body);
+            });
+            files["/settings"] = System.Text.Encoding.UTF8.GetBytes("{\"latest_version\":2,\"patch\":{\"root\":\"" + server.Prefix
+                + "/patches/\",\"file\":\"camo_{}_{}_{}.zip\"},\"versions\":{\"1\":{\"next\":2},\"2\":{\"patch\":\"direct\"}}}");
+            var folder = Server(data);
+            AddToCatalog(folder, "", "camo|" + server.Prefix + "/camo_hd_v1.wotmod");
+            var client = Client(data);
+            Apply(Catalog(), client, "camo");
+            SetFile(folder, "camo", server.Prefix + "/camo_hd_v2.wotmod");
+            var configUrl = InstallService.CleanCamoConfigUrl;
+            InstallService.CleanCamoConfigUrl = server.Prefix + "/settings";
+            InstallResult result;
+            try { result = Apply(Catalog(), client, "camo"); }
+            finally { InstallService.CleanCamoConfigUrl = configUrl; }
+
+            Assert.Empty(result.Errors);
+            Assert.Equal(1, result.Installed);
+            Assert.Equal(second, File.ReadAllBytes(InClient(client, @"mods\1.24.0.1\camo.wotmod")));
+            Assert.Contains(server.Requests, r => r.Url.AbsolutePath == "/patches/camo_hd_1_2.zip" && r.HttpMethod == "GET");
+            Assert.DoesNotContain(server.Requests, r => r.Url.AbsolutePath == "/camo_hd_v2.wotmod" && r.Headers["Range"] == null);
+            Assert.False(Directory.Exists(Path.Combine(client, ".calvomex_patches")));
+        }
+
+        [Fact]
+        public void RunningModProgramIsClosedForTheUpdateOnlyWhenTheCallerSaysSo()
+        {
+            using var data = TempDir.AsDataDirectory();
+            var folder = Server(data);
+            Zip(Path.Combine(folder, "tool.zip"), "mods/version/tool/helper.exe", "v1");
+            AddToCatalog(folder, "", "tool|tool.zip");
+            var client = Client(data);
+            Apply(Catalog(), client, "tool");
+            var exe = InClient(client, @"mods\1.24.0.1\tool\helper.exe");
+            var unix = Environment.OSVersion.Platform == PlatformID.Unix;
+            File.Copy(unix ? "/bin/sleep" : Path.Combine(Environment.SystemDirectory, "ping.exe"), exe, true);
+            using var program = Process.Start(new ProcessStartInfo(exe, unix ? "60" : "-n 60 127.0.0.1") { UseShellExecute = false, CreateNoWindow = true });
+            Zip(Path.Combine(folder, "tool_v2.zip"), "mods/version/tool/helper.exe", "v2");
+            SetFile(folder, "tool", "tool_v2.zip");
+            var catalog = Catalog();
+            IList<RunningApps.RunningApp> asked = null;
+            try
+            {
+                var refused = new InstallService(catalog).Apply(client, new[] { "tool" }, false, p => { }, () => false, false, false,
+                    apps => { asked = apps; return RunningAppChoice.Cancel; });
+                var running = !program.HasExited;
+                var updated = new InstallService(catalog).Apply(client, new[] { "tool" }, false, p => { }, () => false, false, false,
+                    apps => RunningAppChoice.CloseAndContinue);
+
+                Assert.True(refused.Canceled && running);
+                Assert.Equal("tool", Assert.Single(asked).ModId);
+                Assert.Empty(updated.Errors);
+                Assert.Equal("tool", Assert.Single(updated.ClosedForUpdate));
+                Assert.True(program.HasExited);
+                Assert.Equal("v2", File.ReadAllText(exe));
+            }
+            finally { if (!program.HasExited) program.Kill(); }
+        }
+
+        [Fact]
+        public void CanceledCleanInstallPutsBackFilesOutsideTheModFoldersAndTheKeptOriginal()
+        {
+            using var data = TempDir.AsDataDirectory();
+            var folder = Server(data);
+            Zip(Path.Combine(folder, "lang.zip"), "res/text/lang.txt", "modded");
+            AddToCatalog(folder, "", "<Mod Id=\"lang\" Author=\"Stub\"><Package File=\"lang.zip\" Preserve=\"res/text/lang.txt\" PreserveAs=\"res/text/lang.txt.orig\"/></Mod>");
+            var client = Client(data);
+            var lang = data.File("game/res/text/lang.txt", "original");
+            var catalog = Catalog();
+            Apply(catalog, client, "lang");
+            var rollback = Path.Combine(client, ".calvomex_rollback");
+
+            var result = new InstallService(catalog).Apply(client, new[] { "crosshair" }, true, p => { }, () => Directory.Exists(rollback), false, false, null);
+
+            Assert.True(result.Canceled);
+            Assert.Equal("modded", File.ReadAllText(lang));
+            Assert.Equal("original", File.ReadAllText(lang + ".orig"));
+            Assert.Equal(new[] { "lang" }, InstallService.InstalledIds(client));
+            Assert.False(Directory.Exists(rollback));
+        }
+
+        [Fact]
+        public void RollbackThatCannotPutAFileBackIsKeptAndNamed()
+        {
+            using var data = TempDir.AsDataDirectory();
+            var folder = Server(data);
+            Zip(Path.Combine(folder, "extra.zip"), "res/text/extra.txt", "extra");
+            AddToCatalog(folder, "", "extra|extra.zip");
+            var client = Client(data);
+            var catalog = Catalog();
+            Apply(catalog, client, "extra");
+            var rollback = Path.Combine(client, ".calvomex_rollback");
+            var extra = Path.Combine(client, "res", "text", "extra.txt");
+
+            // The stop also puts a folder where the file has to go back.
+            var result = new InstallService(catalog).Apply(client, new[] { "crosshair" }, true, p => { },
+                () => Directory.Exists(rollback) && Directory.CreateDirectory(extra).Exists, false, false, null);
+
+            var kept = Assert.Single(Directory.GetDirectories(client, "Calvomex_previous_mods_*"));
+            Assert.True(result.Canceled);
+            Assert.Contains(kept, Assert.Single(result.Errors));
+            Assert.Equal("extra", File.ReadAllText(Path.Combine(kept, "outside", "res", "text", "extra.txt")));
+            Assert.False(Directory.Exists(rollback));
+        }
+
+        [Fact]
+        public void FailedModPutsTheOriginalItSetAsideBack()
+        {
+            using var data = TempDir.AsDataDirectory();
+            var folder = Server(data);
+            Zip(Path.Combine(folder, "lang.zip"), "res/text/lang.txt", "modded");
+            File.WriteAllText(Path.Combine(folder, "broken.zip"), "PK but no zip");
+            AddToCatalog(folder, "", "<Mod Id=\"lang\" Author=\"Stub\"><Package File=\"lang.zip\" Preserve=\"res/text/lang.txt\" PreserveAs=\"res/text/lang.txt.orig\"/><Package File=\"broken.zip\"/></Mod>");
+            var client = Client(data);
+            var lang = data.File("game/res/text/lang.txt", "original");
+
+            var result = Apply(Catalog(), client, "lang");
+
+            Assert.Equal(0, result.Installed);
+            Assert.Single(result.Errors);
+            Assert.Equal("original", File.ReadAllText(lang));
+            Assert.False(File.Exists(lang + ".orig"));
+        }
+
+        [Fact]
+        public void ReplacementOfALibraryWithNoOriginalIsRefusedBeforeTheModIsTouched()
+        {
+            using var data = TempDir.AsDataDirectory();
+            var folder = Server(data);
+            Zip(Path.Combine(folder, "loader_v1.zip"), "res_mods/version/gui/loader.xml", "<v1/>");
+            Zip(Path.Combine(folder, "loader_v2.zip"), "res_mods/version/gui/loader.xml", "<v2/>", "res/loader.dll", "replacement");
+            AddToCatalog(folder, "", "loader|loader_v1.zip");
+            var client = Client(data);
+            Apply(Catalog(), client, "loader");
+            data.File("game/res/loader.dll", "not the game's own library");
+            var configuration = Path.Combine(folder, "Configuration");
+            File.WriteAllText(configuration, File.ReadAllText(configuration).Replace("File=\"loader_v1.zip\"/>",
+                "><Package File=\"loader_v2.zip\" Preserve=\"res/loader.dll\" PreserveAs=\"res/loader_orig.dll\"/></Mod>"));
+
+            var result = Apply(Catalog(), client, "loader");
+
+            Assert.Equal(0, result.Installed);
+            Assert.StartsWith("GAME_LIBRARY", Assert.Single(result.FailureTags));
+            Assert.Equal("<v1/>", File.ReadAllText(InClient(client, @"res_mods\1.24.0.1\gui\loader.xml")));
+            Assert.Equal(new[] { "loader" }, InstallService.InstalledIds(client));
+        }
+
+        [Fact]
+        public void ModStayingUnderAContestedFileARemovedModLaidIsLaidAgain()
+        {
+            using var data = TempDir.AsDataDirectory();
+            var folder = Server(data);
+            Zip(Path.Combine(folder, "early.zip"), "res_mods/version/gui/shared.xml", "<early/>");
+            Zip(Path.Combine(folder, "late.zip"), "res_mods/version/gui/shared.xml", "<late/>");
+            AddToCatalog(folder, "<Contested><Path>res_mods/version/gui/shared.xml</Path></Contested>", "early|early.zip|5", "late|late.zip|9");
+            var client = Client(data);
+            var catalog = Catalog();
+            Apply(catalog, client, "early", "late");
+
+            var result = Apply(catalog, client, "early");
+
+            Assert.Equal(1, result.Removed);
+            Assert.Equal(1, result.Installed);
+            Assert.Equal("<early/>", File.ReadAllText(InClient(client, @"res_mods\1.24.0.1\gui\shared.xml")));
+        }
+
+        [Fact]
+        public void OwnModWhoseFileACatalogModWroteOverIsLaidAgain()
+        {
+            using var data = TempDir.AsDataDirectory();
+            var folder = Server(data);
+            var client = Client(data);
+            InstallService.PrepareCustomModsFolder(client);
+            Zip(Path.Combine(InstallService.CustomModsPath(client), "mine.zip"), "res_mods/version/gui/crosshair_stub.xml", "<mine/>");
+            Apply(Catalog(), client, "crosshair");
+            Zip(Path.Combine(folder, "crosshair_v2.zip"), "res_mods/version/gui/crosshair_stub.xml", "<crosshair v='2'/>");
+            SetFile(folder, "crosshair", "crosshair_v2.zip");
+
+            var result = Apply(Catalog(), client, "crosshair");
+
+            Assert.Equal(2, result.Installed);
+            Assert.Equal(0, result.Removed);
+            Assert.Equal("<mine/>", File.ReadAllText(InClient(client, @"res_mods\1.24.0.1\gui\crosshair_stub.xml")));
+        }
+
+        [Fact]
+        public void SevenZipThatUnpacksWholeTheSecondTimeIsPutDownToTheComputer()
+        {
+            using var data = TempDir.AsDataDirectory();
+            Server(data);
+            var client = Client(data);
+            var catalog = Catalog();
+            var failed = false;
+
+            // The first unpack fails on its entry; the same unchanged file then unpacks whole.
+            var result = new InstallService(catalog).Apply(client, new[] { "sounds" }, false,
+                p => { if (p.Total > 0 && !failed) { failed = true; throw new IOException("data changed in memory"); } }, () => false, false, false, null);
+
+            Assert.Equal(0, result.Installed);
+            Assert.Equal("UNSTABLE_PC", Assert.Single(result.FailureTags));
+            Assert.True(File.Exists(Path.Combine(catalog.LocalCacheDirectory, "sounds.7z")));
+        }
+
+        [Fact]
+        public void ClientWhoseVersionCannotBeReadIsRefused()
+        {
+            using var data = TempDir.AsDataDirectory();
+            Server(data);
+            data.File("game/WorldOfTanks.exe", "");
+            var client = Path.Combine(data.Path, "game");
+
+            var result = Apply(Catalog(), client, "crosshair");
+
+            Assert.StartsWith("The game version could not be read in this folder: " + client, Assert.Single(result.Errors));
+        }
+
+        [Fact]
+        public void ManifestThatCannotBeSavedIsReported()
+        {
+            using var data = TempDir.AsDataDirectory();
+            Server(data);
+            var client = Client(data);
+            Directory.CreateDirectory(Path.Combine(client, InstallService.ManifestFileName));
+
+            var result = Apply(Catalog(), client, "crosshair");
+
+            Assert.Equal(1, result.Installed);
+            Assert.StartsWith("The list of installed mods could not be saved", Assert.Single(result.Errors));
         }
 
         [Fact]

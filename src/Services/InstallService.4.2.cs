@@ -14,6 +14,10 @@ public partial class InstallService
         bool cleanConfigs, Func<IList<RunningApps.RunningApp>, RunningAppChoice>? askRunningApps)
     {
         var result = new InstallResult();
+        // Set once per run: the app's own folder is kept out of clean-ups, and a cached package
+        // older than this start was saved by an earlier run.
+        OwnFolder = OwnAppFolder();
+        _runStartedUtc = DateTime.UtcNow;
         var selectedIds = new HashSet<string>(desiredIds ?? Array.Empty<string>(), StringComparer.OrdinalIgnoreCase);
         var catalogMods = _catalog.Categories
             .SelectMany(c => c.Groups)
@@ -47,7 +51,13 @@ public partial class InstallService
             return result;
         }
 
-        var version = DetectVersionFolder(clientPath);
+        string version;
+        try { version = DetectVersionFolder(clientPath); }
+        catch (InvalidOperationException)
+        {
+            result.Errors.Add(string.Format(Labels.GameVersionUnreadable, clientPath));
+            return result;
+        }
         Logger.Info("Install: client " + clientPath + ", version folder " + version + ", clean install: " + cleanInstall);
 
         // A folder this process cannot write makes both the install and the uninstall fail, so
@@ -107,6 +117,8 @@ public partial class InstallService
         var manifestStale = !string.IsNullOrEmpty(version)
             && !string.Equals(InstalledVersion(clientPath), version, StringComparison.OrdinalIgnoreCase);
         var reasons = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        // Contested files that mods being removed had laid over the mods that stay.
+        var vacated = VacatedPaths(manifest, activeIds, catalogMods, ContestedOnClient(version));
 
         // Relaid on every pass from the facts the manifest and the catalog already hold.
         var relaidPaths = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
@@ -119,7 +131,8 @@ public partial class InstallService
         var work = activeMods.Where(mod =>
         {
             var reason = InstallReason(mod, manifest, selectedIds, clientPath, cleanInstall,
-                forceReinstall, manifestStale, changedActionTargets, changedPatchPaths, relaidPaths, liveDeletes);
+                forceReinstall, manifestStale, changedActionTargets, changedPatchPaths, relaidPaths, liveDeletes)
+                ?? VacatedReason(mod, manifest, vacated);
             if (reason is null) return false;
             reasons[mod.Id] = reason;
             return true;
@@ -132,7 +145,8 @@ public partial class InstallService
             if (selectedIds.Count > 0)
             {
                 var implicitReason = InstallReason(implicitMod, manifest, selectedIds, clientPath, cleanInstall,
-                    forceReinstall, manifestStale, changedActionTargets, changedPatchPaths, relaidPaths, liveDeletes);
+                    forceReinstall, manifestStale, changedActionTargets, changedPatchPaths, relaidPaths, liveDeletes)
+                    ?? VacatedReason(implicitMod, manifest, vacated);
                 if (implicitReason is not null)
                 {
                     reasons[implicitMod.Id] = implicitReason;
@@ -200,14 +214,30 @@ public partial class InstallService
         // Peers added here come after the PLAN log, so they have no logged reason.
         work = ExpandToActionPeers(activeMods, work);
 
+        // Clean camo mods the published patches lead to the new version are rebuilt from the
+        // installed files instead of downloaded whole.
+        Dictionary<string, List<PatchedFile>> patched;
+        try { patched = PrepareCleanCamoPatches(clientPath, version, manifest, work, selectedIds, cleanInstall, report, canceled); }
+        catch (OperationCanceledException) { result.Canceled = true; return result; }
+
         // Only mods with packages or asset-naming actions are checked. A stop here returns before
         // any file is removed or moved.
-        if (!PreflightPackages(work.Where(mod => mod.AllPackages().Any() || mod.Actions.Any(NamesAnAsset)).ToList(),
+        if (!PreflightPackages(work.Where(mod => !patched.ContainsKey(mod.Id) && (mod.AllPackages().Any() || mod.Actions.Any(NamesAnAsset))).ToList(),
                 selectedIds, result, report, canceled))
         {
             Logger.Info("Install preflight stopped the operation: 0 installed, 0 removed, " + result.Errors.Count + " error(s)");
             return result;
         }
+
+        // Mod programs that run from files this apply replaces or removes: the caller decides
+        // whether they are closed first. Closed ones are started again after the update.
+        var running = askRunningApps is null ? new List<RunningApps.RunningApp>()
+            : FindRunningApps(clientPath, manifest, work, activeIds, cleanInstall, catalogMods);
+        var choice = running.Count > 0 ? askRunningApps!(running) : RunningAppChoice.Skip;
+        if (choice == RunningAppChoice.Cancel) { result.Canceled = true; return result; }
+        if (choice == RunningAppChoice.CloseAndContinue)
+            foreach (var app in running.Where(RunningApps.Close))
+                if (!app.Removing && !result.ClosedForUpdate.Contains(app.Name)) result.ClosedForUpdate.Add(app.Name);
 
         ReconcileRemovedCustomMods(clientPath, manifest, result, report);
 
@@ -269,7 +299,14 @@ public partial class InstallService
             {
                 // Client files are restored from every entry while the manifest still lists them.
                 // It is emptied further down.
-                foreach (var entry in manifest.Values) CatalogActionInstaller.RestoreClientFiles(clientPath, entry.Restores);
+                foreach (var entry in manifest.Values)
+                {
+                    // With a rollback folder, the client files as the mods left them are copied
+                    // aside first, so a stopped install can put them back.
+                    if (rollbackDir is not null)
+                        foreach (var restore in entry.Restores) SetAside(clientPath, rollbackDir, RollbackClientDir, restore.Path, false);
+                    CatalogActionInstaller.RestoreClientFiles(clientPath, entry.Restores);
+                }
                 var keptByCatalog = new HashSet<string>(
                     catalogMods.SelectMany(mod => mod.KeepExisting).Select(NormalizeKeepPath),
                     StringComparer.OrdinalIgnoreCase);
@@ -281,8 +318,11 @@ public partial class InstallService
                         .ToList();
                     if (outside.Count == 0) continue;
                     Logger.Info("Clean install: removing " + outside.Count + " file(s) of " + kv.Key + " from outside the mod folders");
+                    if (rollbackDir is not null)
+                        foreach (var file in outside) SetAside(clientPath, rollbackDir, RollbackOutsideDir, file, true);
                     RemoveFiles(clientPath, version, outside, FilesOwnedByOthers(CountOwners(manifest), kv.Value), kv.Value.OwnFolders);
                 }
+                RestorePreserved(clientPath, manifest.Values.SelectMany(entry => entry.Preserved).ToList());
                 foreach (var entry in manifest.Values) DropShortcuts(entry);
                 manifest.Clear();
             }
@@ -300,8 +340,10 @@ public partial class InstallService
         if (!cleared)
         {
             var owners = CountOwners(manifest);
-            // The entries are copied to a list because the loop removes them from the manifest.
-            foreach (var kv in manifest.Where(kv => !activeIds.Contains(kv.Key)).ToList())
+            // The entries are copied to a list because the loop removes them from the manifest. Own
+            // mods and ModHub mods are never in the selection; their own passes look after them.
+            foreach (var kv in manifest.Where(kv => !activeIds.Contains(kv.Key) && !kv.Key.StartsWith(CustomIdPrefix, StringComparison.OrdinalIgnoreCase)
+                                                   && !kv.Key.StartsWith(ModHubIdPrefix, StringComparison.OrdinalIgnoreCase)).ToList())
             {
                 if (report is not null) report(new InstallProgress { Text = Labels.Removing + " " + ModLabel(kv.Key) });
                 CatalogActionInstaller.RestoreClientFiles(clientPath, kv.Value.Restores);
@@ -323,7 +365,8 @@ public partial class InstallService
         EnsureCustomModsFolder(customModsDir);
         // A custom mod is reinstalled only when forced, when it has no entry yet, when its
         // fingerprint changed or when a file it laid is gone.
-        var customItems = BuildCustomItems(customModsDir, version)
+        var allCustomItems = BuildCustomItems(customModsDir, version);
+        var customItems = allCustomItems
             .Where(item => CustomNeedsInstall(item, clientPath, manifest, forceReinstall))
             .ToList();
 
@@ -355,12 +398,16 @@ public partial class InstallService
             var writtenPaths = new List<string>();
             var keptFiles = new List<KeptFile>();
             var preservedFiles = new List<PreservedFile>();
+            ManifestEntry? previous = null;
             try
             {
                 var missingChoices = mod.MissingPackageChoices(selectedIds).ToList();
                 if (missingChoices.Count > 0)
                     throw new InvalidOperationException("No package variant matches: " + string.Join(", ", missingChoices));
                 var packages = mod.EffectivePackages(selectedIds).ToList();
+                // A replacement for a game library with no original to keep is refused before
+                // anything of the mod is touched.
+                foreach (var package in packages) RefuseUnusableLibrary(clientPath, version, package);
                 // A mod with no package, action or file throws here. It is recorded as a failure
                 // below and the loop moves on.
                 if (mod.Packages.Count == 0 && mod.Actions.Count == 0 && string.IsNullOrEmpty(mod.File))
@@ -372,7 +419,8 @@ public partial class InstallService
                 var claimedByMod = new HashSet<string>(mod.KeepExisting.Select(NormalizeKeepPath), StringComparer.OrdinalIgnoreCase);
                 // The previous install is removed first. Files of other mods, files this mod keeps
                 // existing (also at their remapped path) and its recorded keeps are protected.
-                if (manifest.TryGetValue(mod.Id, out var previous))
+                patched.TryGetValue(mod.Id, out var patchedFiles);
+                if (manifest.TryGetValue(mod.Id, out previous))
                 {
                     CatalogActionInstaller.RestoreClientFiles(clientPath, previous.Restores);
                     var owners = FilesOwnedByOthers(CountOwners(manifest), previous);
@@ -383,11 +431,14 @@ public partial class InstallService
                         if (rewritten is not null) owners.Add(rewritten);
                     }
                     foreach (var keep in previous.Keeps) owners.Add(keep.Path);
+                    // Installed files the patched mod keeps as they are stay for the lay-down.
+                    foreach (var file in patchedFiles ?? new List<PatchedFile>()) if (file.Kept is not null) owners.Add(file.Kept);
                     RemoveFiles(clientPath, version, previous.Files, owners, previous.OwnFolders);
                     manifest.Remove(mod.Id);
                 }
 
-                for (var pkgIndex = 0; pkgIndex < packages.Count; pkgIndex++)
+                if (patchedFiles is not null) LayDownPatchedFiles(clientPath, patchedFiles, writtenPaths, canceled);
+                else for (var pkgIndex = 0; pkgIndex < packages.Count; pkgIndex++)
                 {
                     var package = packages[pkgIndex];
                     var suffix = packages.Count > 1 ? " (" + (pkgIndex + 1) + "/" + packages.Count + ")" : "";
@@ -443,6 +494,7 @@ public partial class InstallService
                     Preserved = preservedFiles
                 };
                 installedThisRun.Add(mod.Id);
+                result.InstalledIds.Add(mod.Id);
                 result.Installed++;
                 Logger.Stage("OK", "mod=" + mod.Id + " files=" + writtenPaths.Count + (keptFiles.Count > 0 ? " kept=" + keptFiles.Count : ""));
                 if (packages.Count > 0 && writtenPaths.Count == 0)
@@ -455,6 +507,7 @@ public partial class InstallService
                 // stay.
                 var partial = WrittenThisRun(writtenPaths, keptFiles);
                 if (partial.Count > 0) RemoveFiles(clientPath, version, partial, AllFilesExcept(manifest, mod.Id), null);
+                PutPreservedBack(clientPath, preservedFiles, previous);
                 Logger.Stage("CANCELED", "mod=" + mod.Id + " (stopped by the user)");
                 result.Canceled = true;
                 break;
@@ -463,6 +516,11 @@ public partial class InstallService
             {
                 var partial = WrittenThisRun(writtenPaths, keptFiles);
                 if (partial.Count > 0) RemoveFiles(clientPath, version, partial, AllFilesExcept(manifest, mod.Id), null);
+                PutPreservedBack(clientPath, preservedFiles, previous);
+                // A 7z that unpacks differently the second time over the same bytes is the
+                // computer's fault, not the package's.
+                var unstable = ProbeUnstableComputer(archive, ex);
+                if (unstable is not null) ex = new UnstableComputerException(unstable, ex);
                 Logger.Stage("FAIL", "mod=" + mod.Id + " " + ErrorClassifier.Describe(ex, archive, "UNKNOWN"));
                 Logger.Error("Install failed for " + mod.Id, ex);
                 // The archive that failed is dropped, so the next apply fetches it again instead
@@ -478,7 +536,10 @@ public partial class InstallService
         if (!result.Canceled)
             ApplyActionPhase(clientPath, actionInstaller, manifest, result, changedActionTargets, installedThisRun,
                 failedModIds, writtenThisPass, contestedClaims, report, canceled, writtenThisPass);
-        if (!result.Canceled) ApplyCustomMods(clientPath, version, customItems, manifest, result, report, canceled, work.Count, totalItems);
+        // Own mods whose files the catalog pass wrote over are laid again on top.
+        if (!result.Canceled)
+            ApplyCustomMods(clientPath, version, customItems.Concat(CustomItemsOverwritten(allCustomItems, customItems, manifest, writtenThisPass)).ToList(),
+                manifest, result, report, canceled, work.Count, totalItems);
 
         if (rollbackDir is not null)
         {
@@ -488,20 +549,28 @@ public partial class InstallService
                 // letting go of the backup is what makes the loss of the previous mods
                 // irreversible. The manifest points at the same folders, so it goes with them.
                 if (report is not null) report(new InstallProgress { Text = Labels.Cleaning });
-                RestoreDirectory(Path.Combine(clientPath, "mods", version), Path.Combine(rollbackDir, "mods"));
-                RestoreDirectory(Path.Combine(clientPath, "res_mods", version), Path.Combine(rollbackDir, "res_mods"));
-                RestoreDirectory(Path.Combine(clientPath, "res_mods", "configs"), Path.Combine(rollbackDir, "res_mods_configs"));
+                var back = RestoreDirectory(Path.Combine(clientPath, "mods", version), Path.Combine(rollbackDir, "mods"));
+                back &= RestoreDirectory(Path.Combine(clientPath, "res_mods", version), Path.Combine(rollbackDir, "res_mods"));
+                back &= RestoreDirectory(Path.Combine(clientPath, "res_mods", "configs"), Path.Combine(rollbackDir, "res_mods_configs"));
                 if (cleanConfigs)
-                    RestoreDirectory(Path.Combine(clientPath, "mods", "configs"), Path.Combine(rollbackDir, "mods_configs"));
+                    back &= RestoreDirectory(Path.Combine(clientPath, "mods", "configs"), Path.Combine(rollbackDir, "mods_configs"));
+                // Preserved originals go back under their kept names before the mod files set
+                // aside return to their places.
+                RefilePreserved(clientPath, rollbackDir, baselinedManifest!.Values);
+                back &= BringBackSetAside(clientPath, rollbackDir, RollbackOutsideDir);
+                back &= BringBackSetAside(clientPath, rollbackDir, RollbackClientDir);
                 manifest.Clear();
                 foreach (var kv in baselinedManifest!) manifest[kv.Key] = kv.Value;
                 // After the rollback the client holds the previous mods again, so nothing from
                 // this run counts as installed.
                 result.Installed = 0;
+                result.InstalledIds.Clear();
                 Logger.Info("Clean install stopped - rolled back to the previous mods");
+                // What could not be put back stays in a kept copy of the backup.
+                if (!back) { KeepRollback(clientPath, rollbackDir, result); rollbackDir = null; }
             }
-            // The backup is deleted whether or not it was used.
-            TryDeleteDirectory(rollbackDir);
+            // The backup is deleted whether or not it was used, unless it was kept above.
+            if (rollbackDir is not null) TryDeleteDirectory(rollbackDir);
         }
         // This runs again after any rollback, so the version folders exist whatever the outcome.
         EnsureVersionFolders(clientPath, version);
@@ -511,8 +580,13 @@ public partial class InstallService
         // Blocked ids that were installed, and ids greyed out this run, are saved back into the
         // selection. The user's ticks survive even though these mods were not installed.
         var survivors = installedSelection.Where(blocked.Contains).Concat(greyedOut);
-        SaveManifest(clientPath, manifest, selectedIds.Concat(survivors), recorded.ConfigsChecked, version,
+        var notSaved = SaveManifest(clientPath, manifest, selectedIds.Concat(survivors), recorded.ConfigsChecked, version,
             _catalog?.ContentVersion, _catalog?.GameVersion, recorded.ModHubBlock);
+        if (notSaved is not null)
+        {
+            result.Errors.Add(string.Format(Labels.ManifestNotSaved, notSaved.Message));
+            result.FailureTags.Add(ErrorClassifier.Classify(notSaved, "UNKNOWN"));
+        }
         RefreshVersionStamp(clientPath, manifest);
         TryClearGameDataCache(clientPath);
 

@@ -55,20 +55,51 @@ namespace Calvomex.ModManager.Services
             }
         }
 
-        private static bool IsRunning(RunningApp app)
+        /// <summary>Closes the app's running copies: each is asked to close and killed when it has not exited within 8 s. True when none is left.</summary>
+        public static bool Close(RunningApp app)
         {
-            var wanted = Plain(app.ExePath);
-            foreach (var process in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(wanted)))
+            foreach (var process in Copies(app))
                 using (process)
                 {
-                    string path;
-                    try { path = process.MainModule?.FileName; }
-                    catch (Exception) { path = null; }
-                    // A path that cannot be read (another bitness, no access) counts as this program, as for the game client.
-                    if (path == null || string.Equals(Path.GetFullPath(path), Path.GetFullPath(wanted), StringComparison.OrdinalIgnoreCase))
-                        return true;
+                    try
+                    {
+                        process.CloseMainWindow();
+                        if (!process.WaitForExit(8000))
+                        {
+                            process.Kill();
+                            process.WaitForExit(5000);
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        Logger.Warn("Failed to close " + app.Name, ex);
+                    }
                 }
-            return false;
+            return !IsRunning(app);
+        }
+
+        private static bool IsRunning(RunningApp app)
+        {
+            var copies = Copies(app);
+            foreach (var process in copies) process.Dispose();
+            return copies.Count > 0;
+        }
+
+        private static List<Process> Copies(RunningApp app)
+        {
+            var wanted = Plain(app.ExePath);
+            var copies = new List<Process>();
+            foreach (var process in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(wanted)))
+            {
+                string path;
+                try { path = process.MainModule?.FileName; }
+                catch (Exception) { path = null; }
+                // A path that cannot be read (another bitness, no access) counts as this program, as for the game client.
+                if (path == null || string.Equals(Path.GetFullPath(path), Path.GetFullPath(wanted), StringComparison.OrdinalIgnoreCase))
+                    copies.Add(process);
+                else process.Dispose();
+            }
+            return copies;
         }
 
         private static string Plain(string path) => path.StartsWith(@"\\?\", StringComparison.Ordinal) ? path.Substring(4) : path;
