@@ -1,5 +1,9 @@
 using Microsoft.Win32;
 
+// One test at a time: Mono has crashed (SIGSEGV) when tests loaded the program's types on several
+// threads at once.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Calvomex.ModManager.Tests
 {
     /// <summary>
