@@ -5,11 +5,26 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Calvomex.ModManager.Services;
 using Calvomex.ModManager.Services.Catalog;
+using Calvomex.ModManager.Views;
 
 namespace Calvomex.ModManager.ViewModels
 {
     public partial class ModsViewModel : ObservableObject
     {
+        /// <summary>
+        /// Asked from the install thread when programs of the mods being updated are running: close
+        /// them (they start again afterwards), leave them and skip, or stop the install.
+        /// </summary>
+        private static RunningAppChoice AskRunningApps(IList<RunningApps.RunningApp> apps)
+        {
+            var answer = System.Windows.Application.Current.Dispatcher.Invoke(() => AppDialog.Show(
+                string.Format(Loc("Mods.RunningAppsQuestion", "These programs of your mods are running: {0}.\n\nClose them so their files can be updated? They start again afterwards.\nNo leaves them running and skips their files; Cancel stops the install."),
+                    string.Join(", ", apps.Select(app => app.Name))),
+                Loc("Mods.RunningAppsTitle", "Programs running"), System.Windows.MessageBoxButton.YesNoCancel, System.Windows.MessageBoxImage.Question));
+            return answer == System.Windows.MessageBoxResult.Yes ? RunningAppChoice.CloseAndContinue
+                : answer == System.Windows.MessageBoxResult.No ? RunningAppChoice.Skip : RunningAppChoice.Cancel;
+        }
+
         /// <summary>Outdated mods and edition updates together.</summary>
         public bool HasAnyOutdated => HasOutdated || HasEditionUpdates;
 
@@ -84,7 +99,7 @@ namespace Calvomex.ModManager.ViewModels
             {
                 Action<InstallProgress> report = ProgressOnScreen();
                 await Task.Run(() => result = installer.Apply(client, ids, options.CleanInstall, report,
-                    () => _cancelRequested, forceReinstall, options.CleanInstallConfigs, null));
+                    () => _cancelRequested, forceReinstall, options.CleanInstallConfigs, AskRunningApps));
             }
             catch (Exception ex)
             {

@@ -252,7 +252,7 @@ public class SettingsViewModel : ObservableObject
     /// <summary>Where the authors directory is offered: "Tab", "Rail" or "Off".</summary>
     public string AuthorsPlacement
     {
-        get => Options.AuthorsPlacement;
+        get => Options.AuthorsPlacement ?? "Tab";
         set
         {
             if (!Store(Options.AuthorsPlacement, value, v => Options.AuthorsPlacement = v))
