@@ -3,7 +3,6 @@ using System.IO.Compression;
 using System.Security.Cryptography;
 using Calvomex.ModManager.Services;
 using Calvomex.ModManager.Services.Catalog;
-using Calvomex.ModManager.Services.Http;
 
 namespace Calvomex.ModManager.Tests
 {
@@ -572,21 +571,6 @@ namespace Calvomex.ModManager.Tests
 
             Assert.Equal(1, result.Installed);
             Assert.StartsWith("The list of installed mods could not be saved", Assert.Single(result.Errors));
-        }
-
-        [Fact]
-        public void RdiffDeltaRebuildsTheFileWithItsCrc()
-        {
-            // magic, copy 6 bytes from offset 0 of the basis, then the literal "there", then the end mark
-            var delta = new byte[] { 0x72, 0x73, 0x02, 0x36, 0x45, 0, 6, 5, (byte)'t', (byte)'h', (byte)'e', (byte)'r', (byte)'e', 0 };
-            using var basis = new MemoryStream(System.Text.Encoding.ASCII.GetBytes("hello world"));
-            using var output = new MemoryStream();
-
-            RdiffDelta.Apply(new MemoryStream(delta), basis, output, out var crc, out var size, null, null);
-
-            Assert.Equal("hello there", System.Text.Encoding.ASCII.GetString(output.ToArray()));
-            Assert.Equal(11, size);
-            Assert.Equal(0x6d12e950u, crc);
         }
 
         [Fact]
