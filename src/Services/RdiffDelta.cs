@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using SharpCompress.Crypto;
 
 namespace Calvomex.ModManager.Services.Http
 {
@@ -11,14 +12,13 @@ namespace Calvomex.ModManager.Services.Http
     {
         private const uint DeltaMagic = 0x72730236;
         private const int ChunkSize = 64 * 1024;
-        private static readonly uint[] Table = BuildTable();
 
         /// <summary>Writes basis + delta to output. tick gets the bytes written since the last call.</summary>
         public static void Apply(Stream delta, Stream basis, Stream output, out uint crc, out long size, Action<long> tick, Func<bool> canceled)
         {
             if (ReadNumber(delta, 4) != DeltaMagic) throw new InvalidDataException("Not an rdiff delta");
             var buffer = new byte[ChunkSize];
-            uint state = 0xFFFFFFFF;
+            var check = new Crc32Stream(output);
             size = 0;
             while (true)
             {
@@ -54,15 +54,14 @@ namespace Calvomex.ModManager.Services.Http
                 {
                     int read = from.Read(buffer, 0, (int)Math.Min(buffer.Length, length));
                     if (read <= 0) throw new InvalidDataException("The delta or its basis ends too early");
-                    output.Write(buffer, 0, read);
-                    state = Update(state, buffer, read);
+                    check.Write(buffer, 0, read);
                     size += read;
                     length -= read;
                     tick?.Invoke(read);
                     if (length > 0 && canceled != null && canceled()) throw new OperationCanceledException("Patching stopped");
                 }
             }
-            crc = ~state;
+            crc = check.Crc;
         }
 
         public static uint CopyWithCrc32(string source, string output, out long size, Action<long> tick, Func<bool> canceled)
@@ -81,18 +80,17 @@ namespace Calvomex.ModManager.Services.Http
         private static uint Pass(Stream input, Stream output, out long size, Action<long> tick, Func<bool> canceled)
         {
             var buffer = new byte[ChunkSize];
-            uint state = 0xFFFFFFFF;
+            var check = new Crc32Stream(output ?? Stream.Null);
             size = 0;
             int read;
             while ((read = input.Read(buffer, 0, buffer.Length)) > 0)
             {
                 if (canceled != null && canceled()) throw new OperationCanceledException("Patching stopped");
-                output?.Write(buffer, 0, read);
-                state = Update(state, buffer, read);
+                check.Write(buffer, 0, read);
                 size += read;
                 tick?.Invoke(read);
             }
-            return ~state;
+            return check.Crc;
         }
 
         // Big-endian unsigned number of the given width, as librsync writes them.
@@ -106,26 +104,6 @@ namespace Calvomex.ModManager.Services.Http
                 value = (value << 8) | (uint)b;
             }
             return value;
-        }
-
-        private static uint Update(uint state, byte[] buffer, int count)
-        {
-            for (int i = 0; i < count; i++)
-                state = Table[(state ^ buffer[i]) & 0xFF] ^ (state >> 8);
-            return state;
-        }
-
-        private static uint[] BuildTable()
-        {
-            var table = new uint[256];
-            for (uint n = 0; n < 256; n++)
-            {
-                uint c = n;
-                for (int k = 0; k < 8; k++)
-                    c = (c & 1) != 0 ? 0xEDB88320 ^ (c >> 1) : c >> 1;
-                table[n] = c;
-            }
-            return table;
         }
     }
 }
