@@ -430,6 +430,28 @@ namespace Calvomex.ModManager.Services
             }
         }
 
+        /// <summary>
+        /// Each process is first asked to close its main window, and killed only if it has not
+        /// exited within 8 s, so one can take about 13 s. A failure is logged, and the caller moves
+        /// on to the next process.
+        /// </summary>
+        internal static void CloseOrKill(Process process, string what)
+        {
+            try
+            {
+                process.CloseMainWindow();
+                if (!process.WaitForExit(8000))
+                {
+                    process.Kill();
+                    process.WaitForExit(5000);
+                }
+            }
+            catch (Exception ex)
+            {
+                Logger.Warn("Failed to close " + what, ex);
+            }
+        }
+
         public static bool CloseClient(string clientPath)
         {
             foreach (var process in Process.GetProcessesByName(Path.GetFileNameWithoutExtension("WorldOfTanks.exe")))
@@ -438,23 +460,7 @@ namespace Calvomex.ModManager.Services
                 {
                     if (!BelongsToClient(process, clientPath)) continue;
 
-                    try
-                    {
-                        // Each process is first asked to close its main window, and killed only if
-                        // it has not exited within 8 s. Processes are handled one after another,
-                        // so each can take about 13 s. A failure on one process is logged and the
-                        // loop moves on to the next.
-                        process.CloseMainWindow();
-                        if (!process.WaitForExit(8000))
-                        {
-                            process.Kill();
-                            process.WaitForExit(5000);
-                        }
-                    }
-                    catch (Exception ex)
-                    {
-                        Logger.Warn("Failed to close the game client", ex);
-                    }
+                    CloseOrKill(process, "the game client");
                 }
             }
             // The result comes from a fresh enumeration rather than from WaitForExit, so any

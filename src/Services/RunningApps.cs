@@ -60,21 +60,7 @@ namespace Calvomex.ModManager.Services
         {
             foreach (var process in Copies(app))
                 using (process)
-                {
-                    try
-                    {
-                        process.CloseMainWindow();
-                        if (!process.WaitForExit(8000))
-                        {
-                            process.Kill();
-                            process.WaitForExit(5000);
-                        }
-                    }
-                    catch (Exception ex)
-                    {
-                        Logger.Warn("Failed to close " + app.Name, ex);
-                    }
-                }
+                    GameClientService.CloseOrKill(process, app.Name);
             return !IsRunning(app);
         }
 
