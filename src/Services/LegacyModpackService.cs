@@ -115,9 +115,8 @@ namespace Calvomex.ModManager.Services
 
         private static IEnumerable<CatalogMod> AllMods(CatalogData catalog)
         {
-            IEnumerable<CatalogMod> Walk(CatalogMod mod) => new[] { mod }.Concat(mod.Children.SelectMany(Walk));
             return catalog == null ? Enumerable.Empty<CatalogMod>()
-                : catalog.Categories.SelectMany(c => c.Groups).SelectMany(g => g.Mods).SelectMany(Walk);
+                : catalog.Categories.SelectMany(c => c.Groups).SelectMany(g => g.Mods).SelectMany(CatalogService.FlattenMods);
         }
 
         /// <summary>A download cut short has no readable entry list.</summary>

@@ -973,7 +973,7 @@ namespace Calvomex.ModManager.Services.Catalog
             Logger.Info("Preview mirror finished: " + fetched + " of " + relatives.Count + " file(s) in " + (DateTime.UtcNow - started).TotalSeconds.ToString("0.0", CultureInfo.InvariantCulture) + "s");
         }
 
-        private static IEnumerable<CatalogMod> FlattenMods(CatalogMod mod)
+        internal static IEnumerable<CatalogMod> FlattenMods(CatalogMod mod)
         {
             yield return mod;
             foreach (var child in mod.Children)
