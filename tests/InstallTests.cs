@@ -225,24 +225,33 @@ namespace Calvomex.ModManager.Tests
             Assert.False(File.Exists(InClient(client, @"res_mods\1.24.0.1\gui\mine.xml")));
         }
 
+        // The update check and the install take one decision on a hand change: kept ("Keep mine") unless asked to restore.
         [Fact]
-        public void FileDeletedByHandIsAHandChangeUnlessTheModIsToBeRestored()
+        public void FileDeletedByHandIsKeptUnlessTheModIsToBeRestored()
         {
             using var data = TempDir.AsDataDirectory();
             var folder = Server(data);
             var client = Client(data);
             Zip(Path.Combine(folder, "crosshair.zip"), "res_mods/version/gui/crosshair_stub.xml", "<a/>", "res_mods/version/gui/crosshair_colors.xml", "<b/>");
             var catalog = Catalog();
-            Apply(catalog, client, "crosshair");
-            File.Delete(InClient(client, @"res_mods\1.24.0.1\gui\crosshair_colors.xml"));
+            Apply(catalog, client, "crosshair", "minimap");
+            var colors = InClient(client, @"res_mods\1.24.0.1\gui\crosshair_colors.xml");
+            File.Delete(colors);
 
             var kept = new InstallService(catalog).PlanUpdates(client, out _, out _, out _, out var handChanged);
             var restore = new InstallService(catalog) { RestoreIds = new HashSet<string> { "crosshair" } }.PlanUpdates(client, out _, out _, out _, out var none);
+            var keepMine = new InstallService(catalog) { RestoreIds = new HashSet<string>() }.Apply(client, new[] { "crosshair" }, false, p => { }, () => false, false, false, null);
+            var keptOnDisk = File.Exists(colors);
+            var restored = new InstallService(catalog) { RestoreIds = new HashSet<string> { "crosshair" } }.Apply(client, new[] { "crosshair" }, false, p => { }, () => false, false, false, null);
 
             Assert.Empty(kept);
             Assert.Equal("crosshair", Assert.Single(handChanged).Id);
             Assert.Equal("crosshair", Assert.Single(restore).Id);
             Assert.Empty(none);
+            Assert.Equal(new[] { 0, 1 }, new[] { keepMine.Installed, keepMine.Removed });
+            Assert.False(keptOnDisk);
+            Assert.Equal(1, restored.Installed);
+            Assert.True(File.Exists(colors));
         }
 
         [Fact]

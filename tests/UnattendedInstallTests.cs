@@ -104,15 +104,31 @@ namespace Calvomex.ModManager.Tests
                 errors.Select(error => error.Split(':')[0]));
         }
 
+        // A cut installed-mods list would pass for a client without mods: the install waits for it, unless asked to go on.
         [Fact]
-        public void DamagedInstalledListIsUnreadableNotEmpty()
+        public void DamagedInstalledListRefusesTheInstallUntilAccepted()
         {
             using var data = TempDir.AsDataDirectory();
+            Server(data);
             var client = Client(data, "game");
-            data.File("game/" + InstallService.ManifestFileName, "<Installed><Mod Id=\"crosshair\"");
+            var catalog = new CatalogService(Settings()).LoadCatalog(Version);
+            new InstallService(catalog).Apply(client, new[] { "minimap" }, false, p => { }, null);
+            var list = Path.Combine(client, InstallService.ManifestFileName);
+            File.WriteAllText(list, File.ReadAllText(list).Substring(0, 60));
+            var preset = data.File("cross.wotpreset", "<Preset Game=\"WoT\"><Mod Id=\"crosshair\"/></Preset>");
+            var service = new InstallService(catalog);
 
-            Assert.Equal(ManifestSelectionSource.Unreadable, InstallService.ReadSelectionIds(client, out _));
-            Assert.False(InstallService.ReadState(client).Ok);
+            var refused = service.Apply(client, Resolve(catalog, preset), false, p => { }, null);
+            var filesLeft = ModFiles(client);
+            var source = InstallService.ReadSelectionIds(client, out _);
+            service.AcceptUnreadableManifest = true;
+            var accepted = service.Apply(client, Resolve(catalog, preset), false, p => { }, null);
+
+            Assert.Equal(ManifestSelectionSource.Unreadable, source);
+            Assert.Equal(service.Labels.ManifestUnreadable, Assert.Single(refused.Errors));
+            Assert.Contains(filesLeft, f => f.EndsWith("minimap_stub.xml"));
+            Assert.Empty(accepted.Errors);
+            Assert.Equal(new[] { "crosshair" }, InstallService.InstalledIds(client));
         }
 
         [Fact]

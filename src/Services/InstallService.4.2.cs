@@ -73,6 +73,13 @@ public partial class InstallService
 
         var manifest = LoadManifest(clientPath);
         var recorded = ReadState(clientPath);
+        // A list that is there but cannot be read would pass for a client without mods: installing
+        // waits until it reads again, unless the user chose to install anyway.
+        if (!recorded.Ok && !AcceptUnreadableManifest)
+        {
+            result.Errors.Add(Labels.ManifestUnreadable);
+            return result;
+        }
 
         // Every Start Menu shortcut any recorded mod owns. The manifest is the only record of
         // them, so it is collected before any entry leaves it.
@@ -126,14 +133,15 @@ public partial class InstallService
             ? Enumerable.Empty<string>()
             : _catalog.ContestedPaths;
 
-        // The plan only holds mods that InstallReason gives a reason for. The reason is kept for
+        // The plan only holds mods that InstallReason gives a reason for, less the hand changes the
+        // user keeps (as PlanUpdates decides). The reason is kept for
         // the PLAN log.
         var work = activeMods.Where(mod =>
         {
             var reason = InstallReason(mod, manifest, selectedIds, clientPath, cleanInstall,
                 forceReinstall, manifestStale, changedActionTargets, changedPatchPaths, relaidPaths, liveDeletes)
                 ?? VacatedReason(mod, manifest, vacated);
-            if (reason is null) return false;
+            if (reason is null || KeepsHandChange(mod, reason)) return false;
             reasons[mod.Id] = reason;
             return true;
         }).OrderBy(mod => mod.InstallOrder).ToList();
@@ -199,7 +207,7 @@ public partial class InstallService
                 if (planned.Contains(mod.Id)) return false;
                 var reason = InstallReason(mod, manifest, selectedIds, clientPath, cleanInstall,
                     forceReinstall, manifestStale, changedActionTargets, changedPatchPaths, relaidPaths, liveDeletes);
-                if (reason is null) return false;
+                if (reason is null || KeepsHandChange(mod, reason)) return false;
                 reasons[mod.Id] = reason;
                 return true;
             }).ToList();

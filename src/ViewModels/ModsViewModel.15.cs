@@ -83,6 +83,7 @@ namespace Calvomex.ModManager.ViewModels
             {
                 ParallelDownloads = options.ParallelDownloads,
                 Labels = StatusLabels(),
+                AcceptUnreadableManifest = ManifestOverridden,
                 // Hand-changed mods are put back only when asked for; the others keep their files.
                 RestoreIds = new HashSet<string>(_restoreIds, StringComparer.OrdinalIgnoreCase)
             };
