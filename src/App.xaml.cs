@@ -580,6 +580,9 @@ namespace Calvomex.ModManager
         {
             int exitCode = 0;
             SplashWindow splash = null;
+            // Shutdown(exitCode) below ends the run: an error dialog shown with no splash would
+            // otherwise be the main window and end it with 0 when closed.
+            ShutdownMode = ShutdownMode.OnExplicitShutdown;
             try
             {
                 Services.ThemeService.AccentChoice = Configuration.Config.Options.AccentChoice;
@@ -1174,6 +1177,7 @@ namespace Calvomex.ModManager
                     {
                         var root = XDocument.Parse(rootText).Root;
                         stub.SetupUrl = root?.Element("SetupUrl")?.Value?.Trim();
+                        stub.SetupSha256 = root?.Element("SetupSha256")?.Value?.Trim();
                         stub.AppVersion = root?.Element("AppVersion")?.Value?.Trim();
                     }
                     catch (Exception ex)
