@@ -4,7 +4,7 @@ using Microsoft.Win32;
 
 namespace Calvomex.ModManager.Tests
 {
-    /// <summary>Languages/pl.yml and Languages/ua.yml lie beside the tests, as translations lie beside the program.</summary>
+    /// <summary>The program embeds Languages/pl.yml; Languages/ua.yml lies beside the tests, as a translation may lie beside the program.</summary>
     [Collection("data folder")]
     public class LanguageTests
     {
