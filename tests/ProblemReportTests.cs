@@ -15,21 +15,34 @@ namespace Calvomex.ModManager.Tests
             dir.File("notes.txt", "not a log");
             var config = dir.File("Calvomex.WoTModManager.config", "<AppConfig/>");
             var selection = new XDocument(new XElement("Preset", new XElement("Mod", new XAttribute("Id", "xvm"))));
+            dir.File("game/WorldOfTanks.exe", "");
+            dir.File("game/version.xml", "<version.xml><version> v.1.24.0.1 #1180</version></version.xml>");
+            dir.File("game/xvm.log", "xvm started");
 
             string archive;
             // The session log is open for writing while the report is built.
             using (new FileStream(log, FileMode.Append, FileAccess.Write, FileShare.ReadWrite))
-                archive = ProblemReportService.BuildArchive(dir.Path, config, selection);
+                archive = ProblemReportService.BuildArchive(dir.Path, config, selection, Path.Combine(dir.Path, "game"));
 
             try
             {
                 using var zip = ZipFile.OpenRead(archive);
-                Assert.Equal(new[] { "Calvomex.WoTModManager.1.log", "Calvomex.WoTModManager.config", "Calvomex.WoTModManager.log", "selection.wotpreset" },
-                    zip.Entries.Select(e => e.Name).OrderBy(n => n, StringComparer.Ordinal));
-                using var reader = new StreamReader(zip.GetEntry("Calvomex.WoTModManager.log").Open());
-                Assert.Equal("session", reader.ReadToEnd());
+                Assert.Equal(new[] { "Calvomex.WoTModManager.1.log", "Calvomex.WoTModManager.config", "Calvomex.WoTModManager.log", "client_logs/xvm.log", "report.txt", "selection.wotpreset" },
+                    zip.Entries.Select(e => e.FullName).OrderBy(n => n, StringComparer.Ordinal));
+                Assert.Equal("session", Read(zip, "Calvomex.WoTModManager.log"));
+                Assert.Equal("xvm started", Read(zip, "client_logs/xvm.log"));
+                var report = Read(zip, "report.txt");
+                Assert.StartsWith("OS: ", report);
+                Assert.Contains("xvm.log: in this report as client_logs/xvm.log", report);
+                Assert.Contains("Active bin: 1.24.0.1", report);
             }
             finally { File.Delete(archive); }
+        }
+
+        private static string Read(ZipArchive zip, string entry)
+        {
+            using var reader = new StreamReader(zip.GetEntry(entry).Open());
+            return reader.ReadToEnd();
         }
     }
 }

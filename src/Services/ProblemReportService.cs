@@ -337,11 +337,12 @@ namespace Calvomex.ModManager.Services
         }
 
         /// <summary>
-        /// Zips the logs of <paramref name="logFolder"/>, the settings file and the current
-        /// selection into the temp folder for a report, and returns the zip's path. A log still
-        /// open for writing is read as it stands; a missing file is left out.
+        /// Zips the logs of <paramref name="logFolder"/>, the settings file, the current selection
+        /// and report.txt (with the logs of the active client it names) into the temp folder for a
+        /// report, and returns the zip's path. A log still open for writing is read as it stands;
+        /// a missing file is left out.
         /// </summary>
-        public static string BuildArchive(string logFolder, string configPath, XDocument selection)
+        public static string BuildArchive(string logFolder, string configPath, XDocument selection, string clientPath)
         {
             var path = Path.Combine(Path.GetTempPath(),
                 "report_" + DateTime.Now.ToString("yyyyMMdd_HHmmss", System.Globalization.CultureInfo.InvariantCulture) + ".zip");
@@ -354,18 +355,45 @@ namespace Calvomex.ModManager.Services
                 if (selection != null)
                     using (var stream = zip.CreateEntry("selection.wotpreset").Open())
                         selection.Save(stream);
+                AddReport(zip, clientPath);
             }
             Logger.Info("Report archive built: " + path);
             return path;
         }
 
-        private static void AddFile(ZipArchive zip, string path)
+        // report.txt: the machine, its recent storage faults and, with an active client, the
+        // game's text library and the moved-aside originals; the client logs it names go under
+        // client_logs/.
+        private static void AddReport(ZipArchive zip, string clientPath)
+        {
+            var lines = new List<string>(Diagnostics.EnvironmentInfo.Collect()) { string.Empty };
+            lines.AddRange(Diagnostics.HardwareEvents.Collect());
+            if (!string.IsNullOrEmpty(clientPath))
+            {
+                string activeBin = GameClientService.ModsVersion(clientPath);
+                lines.Add(string.Empty);
+                lines.Add("Client: " + clientPath);
+                foreach (string name in Brand.GameLogNames)
+                    if (AddFile(zip, Path.Combine(clientPath, name), "client_logs/" + name))
+                        lines.Add(name + ": in this report as client_logs/" + name);
+                lines.Add(string.Empty);
+                lines.AddRange(Diagnostics.GettextState.ReportLines(clientPath, activeBin, InstallService.PreservedRecords(clientPath)));
+                foreach (var state in Diagnostics.GettextState.Inspect(clientPath, activeBin))
+                    AddFile(zip, Path.Combine(state.Bin64, Diagnostics.GettextState.LoaderLogName), "client_logs/gettext_proxy_" + state.Bin + ".log");
+            }
+            using (var writer = new StreamWriter(zip.CreateEntry("report.txt").Open()))
+                foreach (string line in lines)
+                    writer.WriteLine(line);
+        }
+
+        private static bool AddFile(ZipArchive zip, string path, string entryName = null)
         {
             if (string.IsNullOrEmpty(path) || !File.Exists(path))
-                return;
+                return false;
             using (var source = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
-            using (var target = zip.CreateEntry(Path.GetFileName(path)).Open())
+            using (var target = zip.CreateEntry(entryName ?? Path.GetFileName(path)).Open())
                 source.CopyTo(target);
+            return true;
         }
 
         /// <summary>

@@ -375,7 +375,8 @@ public class SettingsViewModel : ObservableObject
         var dispatcher = Application.Current?.Dispatcher;
         XDocument selection = GetPresetSnapshot is null ? null
             : dispatcher is null || dispatcher.CheckAccess() ? GetPresetSnapshot() : dispatcher.Invoke(GetPresetSnapshot);
-        return ProblemReportService.BuildArchive(Path.GetDirectoryName(Logger.LogPath), _configuration.ConfigPath, selection);
+        return ProblemReportService.BuildArchive(Path.GetDirectoryName(Logger.LogPath), _configuration.ConfigPath, selection,
+            _configuration.Config.Clients.FirstOrDefault(c => c.IsActive)?.Path);
     }
 
     // ----- Page actions -----
