@@ -45,8 +45,10 @@ namespace Calvomex.ModManager.Tests
             Assert.Equal("de-DE", again.Config.Language);
         }
 
+        // The settings file carries the options, the selection and each preset file (<Preset Game Saved><Mod Id>name</Mod>...)
+        // under its name, and hands them back to be filed again.
         [Fact]
-        public void SettingsExportedAndImportedChangeTheOptions()
+        public void SettingsExportedAndImportedChangeTheOptionsAndCarryThePresets()
         {
             using var dir = new TempDir();
             var source = new AppConfig { Language = "fr-FR" };
@@ -55,7 +57,12 @@ namespace Calvomex.ModManager.Tests
             source.CollapsedGroups.Add("crosshairs");
             var file = Path.Combine(dir.Path, "mine" + SettingsTransferService.FileExtension);
             var preset = new XElement("Preset", new XElement("Mod", new XAttribute("Id", "xvm")));
-            SettingsTransferService.Export(source, file, new SettingsTransferService.TransferredMods { Selection = preset });
+            var night = new XElement("Preset", new XAttribute("Game", "WoT"), new XAttribute("Saved", "2025-01-02 03:04:05"),
+                new XElement("Mod", new XAttribute("Id", "xvm"), "XVM"), new XElement("Mod", "Sniper zoom"));
+            var carried = new SettingsTransferService.TransferredMods { Selection = preset };
+            carried.Presets.Add(new KeyValuePair<string, XElement>("Night battles", night));
+            carried.Presets.Add(new KeyValuePair<string, XElement>(" ", new XElement("Preset")));
+            SettingsTransferService.Export(source, file, carried);
 
             var target = new AppConfig();
             int applied = SettingsTransferService.Import(target, file, out var game, out var mods);
@@ -68,6 +75,10 @@ namespace Calvomex.ModManager.Tests
             Assert.Equal(new[] { "crosshairs" }, target.CollapsedGroups);
             Assert.Equal("xvm", (string)mods.Selection.Element("Mod").Attribute("Id"));
             Assert.NotNull(mods.Saved);
+            var back = Assert.Single(mods.Presets);
+            Assert.Equal("Night battles", back.Key);
+            Assert.Equal("WoT", (string)back.Value.Attribute("Game"));
+            Assert.Equal(new[] { "xvm:XVM", ":Sniper zoom" }, back.Value.Elements("Mod").Select(m => (string)m.Attribute("Id") + ":" + m.Value));
         }
 
         [Fact]

@@ -1,4 +1,3 @@
-using System.Xml.Linq;
 using Calvomex.ModManager.Models;
 using Calvomex.ModManager.Services;
 using Calvomex.ModManager.Services.Catalog;
@@ -8,7 +7,7 @@ namespace Calvomex.ModManager.Tests
 {
     /// <summary>
     /// The catalog's picking rules as ModItem keeps them (the mods page builds one per catalog mod, with
-    /// these flags), and the presets the settings file carries.
+    /// these flags).
     /// </summary>
     public class SelectionRuleTests
     {
@@ -69,29 +68,6 @@ namespace Calvomex.ModManager.Tests
 
             dots.IsChecked = false;
             Assert.False(sight.IsChecked);
-        }
-
-        // The mods page writes each preset file as <Preset Game Saved><Mod Id>name</Mod>...; the settings file
-        // carries them under their file names and hands them back to be filed again.
-        [Fact]
-        public void PresetsTravelInTheSettingsFileUnderTheirNames()
-        {
-            using var dir = new TempDir();
-            var file = Path.Combine(dir.Path, "moved" + SettingsTransferService.FileExtension);
-            var preset = new XElement("Preset", new XAttribute("Game", "WoT"), new XAttribute("Saved", "2025-01-02 03:04:05"),
-                new XElement("Mod", new XAttribute("Id", "xvm"), "XVM"), new XElement("Mod", "Sniper zoom"));
-            var mods = new SettingsTransferService.TransferredMods();
-            mods.Presets.Add(new KeyValuePair<string, XElement>("Night battles", preset));
-            mods.Presets.Add(new KeyValuePair<string, XElement>(" ", new XElement("Preset")));
-            SettingsTransferService.Export(new AppConfig(), file, mods);
-
-            SettingsTransferService.Import(new AppConfig(), file, out _, out var back);
-
-            var carried = Assert.Single(back.Presets);
-            Assert.Equal("Night battles", carried.Key);
-            Assert.Equal("WoT", (string)carried.Value.Attribute("Game"));
-            Assert.Equal(new[] { "xvm:XVM", ":Sniper zoom" }, carried.Value.Elements("Mod").Select(m => (string)m.Attribute("Id") + ":" + m.Value));
-            Assert.Null(back.Selection);
         }
     }
 }

@@ -172,6 +172,16 @@ public class MainViewModel : ObservableObject
         if (catalog is not null && catalog.AppChanges.Count > 0)
             Settings.SetAppChangelog(catalog.AppChanges);
         Settings.ChangelogViewed += MarkChangelogSeen;
+        // The Settings page's own Updates tab lights the title bar's and marks the log seen, as
+        // ShowUpdatesCommand does.
+        Settings.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName != nameof(SettingsViewModel.SelectedSection))
+                return;
+            OnPropertyChanged(nameof(IsUpdatesTabActive));
+            if (IsUpdatesTabActive)
+                MarkChangelogSeen(Settings.IsAppChangelog);
+        };
         // A catalog refreshed after start carries the changelog too; it is
         // handed on once it lands.
         Mods.CatalogReplaced += replaced =>

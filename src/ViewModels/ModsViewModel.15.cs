@@ -121,7 +121,8 @@ namespace Calvomex.ModManager.ViewModels
                     _restoreIds.Clear();
                 // The text first: clearing it withdraws the permission button.
                 InstallFailureText = FailureText(result);
-                CanFixPermissions = result.FailureTags.Contains("CLIENT_NOT_WRITABLE") || result.FailureTags.Contains("ACCESS_DENIED");
+                CanFixPermissions = FolderPermissionRepair.CanOffer
+                    && (result.FailureTags.Contains("CLIENT_NOT_WRITABLE") || result.FailureTags.Contains("ACCESS_DENIED"));
                 ModCountService.Report(_configuration, result.InstalledIds, GameRegion);
             }
             // Failed mods stay ticked, so Install retries exactly those.

@@ -23,8 +23,6 @@ namespace Calvomex.ModManager.ViewModels
             set => Set(ref _returnUnread, value);
         }
 
-        public string CategoryName => Category?.DisplayName;
-
-        public void NotifyLanguageChanged() => OnPropertyChanged(nameof(CategoryName));
+        public void NotifyLanguageChanged() => OnPropertyChanged(nameof(Category));
     }
 }

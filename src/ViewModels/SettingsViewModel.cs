@@ -47,7 +47,6 @@ public class SettingsViewModel : ObservableObject
         ClearCacheCommand = new RelayCommand(_ => ClearCache());
         ChoosePresetsFolderCommand = new RelayCommand(_ => ChoosePresetsFolder());
         ApplyTestCatalogCommand = new RelayCommand(_ => RunApplyTestCatalog?.Invoke(TestCatalog));
-        RestartTourCommand = new RelayCommand(_ => (Application.Current?.MainWindow as MainWindow)?.StartGuidedTour());
         // A check that found nothing still shows when it ran.
         UpdateCheckStamp.Changed += () => OnPropertyChanged(nameof(LastUpdateCheck));
         RefreshCacheSize();
@@ -195,7 +194,6 @@ public class SettingsViewModel : ObservableObject
     public RelayCommand ClearCacheCommand { get; }
     public RelayCommand ChoosePresetsFolderCommand { get; }
     public RelayCommand ApplyTestCatalogCommand { get; }
-    public RelayCommand RestartTourCommand { get; }
 
     // ----- Options -----
 
@@ -213,9 +211,6 @@ public class SettingsViewModel : ObservableObject
     public bool CleanInstallConfigs { get => Options.CleanInstallConfigs; set => Store(Options.CleanInstallConfigs, value, v => Options.CleanInstallConfigs = v); }
     public bool ShareStatistics { get => Options.ShareStatistics; set => Store(Options.ShareStatistics, value, v => Options.ShareStatistics = v); }
     public bool ShowWhatsNew { get => Options.ShowWhatsNew; set => Store(Options.ShowWhatsNew, value, v => Options.ShowWhatsNew = v); }
-
-    /// <summary>The scale steps this display can show.</summary>
-    public double[] UiScales => UiScaleService.Available();
 
     public double UiScale
     {
