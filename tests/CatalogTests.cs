@@ -10,16 +10,13 @@ namespace Calvomex.ModManager.Tests
     public class CatalogTests
     {
         // stubs/catalog, found upwards from the test's output folder.
-        private static readonly string Stub = FindStub(AppDomain.CurrentDomain.BaseDirectory);
+        private static readonly string Stub = StubCatalog.Folder;
 
         // WPF's Application registers the pack: scheme at start; LocalizationService's English source needs it.
         static CatalogTests()
         {
             if (!UriParser.IsKnownScheme("pack")) UriParser.Register(new GenericUriParser(GenericUriParserOptions.GenericAuthority), "pack", -1);
         }
-
-        private static string FindStub(string from) =>
-            Directory.Exists(Path.Combine(from, "stubs", "catalog")) ? Path.Combine(from, "stubs", "catalog") : FindStub(Path.GetDirectoryName(from.TrimEnd('/', '\\')));
 
         // root.xml as the stub has it, with its address replaced, named in brand.override.xml the way App reads it.
         private static void PointAt(TempDir data, string address)

@@ -11,26 +11,15 @@ namespace Calvomex.ModManager.Tests
     [Collection("data folder")]
     public class ClientTests
     {
-        private const string Version = "1.24.0.1";
-
-        private static string Client(TempDir dir, string relative)
-        {
-            dir.File(relative + "/WorldOfTanks.exe", "");
-            dir.File(relative + "/version.xml", "<version.xml><version> v." + Version + " #1180</version></version.xml>");
-            return Path.Combine(dir.Path, relative);
-        }
+        private const string Version = StubCatalog.Version;
 
         // crosshair and sounds from stubs/catalog installed into a made client.
         private static string ClientWithMods(TempDir data)
         {
-            var stub = AppDomain.CurrentDomain.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(stub, "stubs", "catalog"))) stub = Path.GetDirectoryName(stub.TrimEnd('/', '\\'));
-            stub = Path.Combine(stub, "stubs", "catalog");
-            var root = data.File("root.xml", File.ReadAllText(Path.Combine(stub, "root.xml")).Replace("http://127.0.0.1:8080", stub));
-            Brand.LoadOverrides(data.File("brand.override.xml", "<BrandOverride><RootConfigUrl>" + root + "</RootConfigUrl></BrandOverride>"));
+            StubCatalog.Serve(data);
             var configuration = new ConfigurationService();
             configuration.Load();
-            var client = Client(data, "game");
+            var client = data.Client();
             var result = new InstallService(new CatalogService(configuration).LoadCatalog(Version))
                 .Apply(client, new[] { "crosshair", "sounds" }, false, p => { }, () => false, false, false, null);
             Assert.Equal(2, result.Installed);
@@ -45,7 +34,7 @@ namespace Calvomex.ModManager.Tests
             // Steam writes library paths the Windows way, each backslash doubled.
             dir.File("Steam/steamapps/libraryfolders.vdf", "\"libraryfolders\"\n{\n\t\"1\"\n\t{\n\t\t\"path\"\t\t\"" + library.Replace('/', '\\').Replace("\\", "\\\\") + "\"\n\t}\n}\n");
             dir.File("SteamLibrary/steamapps/appmanifest_1407200.acf", "\"AppState\"\n{\n\t\"appid\"\t\t\"1407200\"\n\t\"installdir\"\t\t\"World of Tanks\"\n}\n");
-            var client = Client(dir, "SteamLibrary/steamapps/common/World of Tanks");
+            var client = dir.Client("SteamLibrary/steamapps/common/World of Tanks");
             using (var key = Registry.CurrentUser.CreateSubKey(@"Software\Valve\Steam"))
             {
                 key.SetValue("SteamPath", Path.Combine(dir.Path, "Steam").Replace('\\', '/'));
@@ -70,7 +59,7 @@ namespace Calvomex.ModManager.Tests
         public void UnreadableManifestIsNotTakenForAClientWithoutMods()
         {
             using var dir = new TempDir();
-            var client = Client(dir, "game");
+            var client = dir.Client();
             dir.File("game/" + InstallService.ManifestFileName, "<Manifest><Mod Id=\"crosshair\">");
 
             var state = InstallService.ReadState(client);
@@ -105,7 +94,7 @@ namespace Calvomex.ModManager.Tests
         public void ClientBeingChangedRefusesASecondUninstall()
         {
             using var dir = new TempDir();
-            var client = Client(dir, "game");
+            var client = dir.Client();
             bool busy = false;
             Exception second = null;
 

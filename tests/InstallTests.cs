@@ -13,40 +13,13 @@ namespace Calvomex.ModManager.Tests
     [Collection("data folder")]
     public class InstallTests
     {
-        private const string Version = "1.24.0.1";
-        private static readonly string Stub = FindStub(AppDomain.CurrentDomain.BaseDirectory);
-
-        private static string FindStub(string from) =>
-            Directory.Exists(Path.Combine(from, "stubs", "catalog")) ? Path.Combine(from, "stubs", "catalog") : FindStub(Path.GetDirectoryName(from.TrimEnd('/', '\\')));
-
-        // The stub catalog copied to <data>/server, so a test can change it, and named in brand.override.xml.
-        private static string Server(TempDir data, string address = null)
-        {
-            var server = Path.Combine(data.Path, "server");
-            foreach (var file in Directory.GetFiles(Stub, "*", SearchOption.AllDirectories))
-            {
-                var copy = Path.Combine(server, file.Substring(Stub.Length + 1));
-                Directory.CreateDirectory(Path.GetDirectoryName(copy));
-                File.Copy(file, copy);
-            }
-            var root = Path.Combine(server, "root.xml");
-            File.WriteAllText(root, File.ReadAllText(root).Replace("http://127.0.0.1:8080", address ?? server));
-            Brand.LoadOverrides(data.File("brand.override.xml", "<BrandOverride><RootConfigUrl>" + (address != null ? address + "/root.xml" : root) + "</RootConfigUrl></BrandOverride>"));
-            return Path.Combine(server, Version);
-        }
+        private const string Version = StubCatalog.Version;
 
         private static CatalogData Catalog()
         {
             var configuration = new ConfigurationService();
             configuration.Load();
             return new CatalogService(configuration).LoadCatalog(Version);
-        }
-
-        private static string Client(TempDir data)
-        {
-            data.File("game/WorldOfTanks.exe", "");
-            data.File("game/version.xml", "<version.xml><version> v." + Version + " #1180</version></version.xml>");
-            return Path.Combine(data.Path, "game");
         }
 
         private static InstallResult Apply(CatalogData catalog, string client, params string[] ids) =>
@@ -98,8 +71,8 @@ namespace Calvomex.ModManager.Tests
         public void TwoModsLandInTheVersionFoldersAndTheManifestGivesThemBack()
         {
             using var data = TempDir.AsDataDirectory();
-            Server(data);
-            var client = Client(data);
+            StubCatalog.Serve(data);
+            var client = data.Client();
 
             var result = Apply(Catalog(), client, "crosshair", "sounds");
 
@@ -118,8 +91,8 @@ namespace Calvomex.ModManager.Tests
         public void ModWhosePackageChangedIsPlannedAndUpdated()
         {
             using var data = TempDir.AsDataDirectory();
-            var folder = Server(data);
-            var client = Client(data);
+            var folder = StubCatalog.Serve(data);
+            var client = data.Client();
             Apply(Catalog(), client, "crosshair", "minimap");
             Zip(Path.Combine(folder, "crosshair_v2.zip"), "res_mods/version/gui/crosshair_stub.xml", "<crosshair v='2'/>");
             SetFile(folder, "crosshair", "crosshair_v2.zip");
@@ -140,8 +113,8 @@ namespace Calvomex.ModManager.Tests
         public void UnpickedModGoesButAFileAnotherModOwnsStays()
         {
             using var data = TempDir.AsDataDirectory();
-            Server(data);
-            var client = Client(data);
+            StubCatalog.Serve(data);
+            var client = data.Client();
             var catalog = Catalog();
             Apply(catalog, client, "crosshair", "minimap", "minimap_zoom");
 
@@ -157,8 +130,8 @@ namespace Calvomex.ModManager.Tests
         public void CleanInstallEmptiesTheModFoldersFirst()
         {
             using var data = TempDir.AsDataDirectory();
-            Server(data);
-            var client = Client(data);
+            StubCatalog.Serve(data);
+            var client = data.Client();
             var foreign = data.File(@"game/res_mods/1.24.0.1/gui/someone_else.xml", "x");
 
             var result = new InstallService(Catalog()).Apply(client, new[] { "crosshair" }, true, p => { }, () => false, false, false, null);
@@ -172,8 +145,8 @@ namespace Calvomex.ModManager.Tests
         public void CanceledCleanInstallPutsThePreviousModsBack()
         {
             using var data = TempDir.AsDataDirectory();
-            Server(data);
-            var client = Client(data);
+            StubCatalog.Serve(data);
+            var client = data.Client();
             var catalog = Catalog();
             Apply(catalog, client, "crosshair");
             var stop = false;
@@ -192,8 +165,8 @@ namespace Calvomex.ModManager.Tests
         public void UninstallAllLeavesNoModAndNoManifest()
         {
             using var data = TempDir.AsDataDirectory();
-            Server(data);
-            var client = Client(data);
+            StubCatalog.Serve(data);
+            var client = data.Client();
             Apply(Catalog(), client, "crosshair", "sounds");
 
             InstallService.UninstallAll(client);
@@ -207,8 +180,8 @@ namespace Calvomex.ModManager.Tests
         public void OwnArchiveInTheCustomFolderIsInstalledAndGoesWhenRemoved()
         {
             using var data = TempDir.AsDataDirectory();
-            Server(data);
-            var client = Client(data);
+            StubCatalog.Serve(data);
+            var client = data.Client();
             var catalog = Catalog();
             InstallService.PrepareCustomModsFolder(client);
             var own = Path.Combine(InstallService.CustomModsPath(client), "mine.zip");
@@ -230,8 +203,8 @@ namespace Calvomex.ModManager.Tests
         public void FileDeletedByHandIsKeptUnlessTheModIsToBeRestored()
         {
             using var data = TempDir.AsDataDirectory();
-            var folder = Server(data);
-            var client = Client(data);
+            var folder = StubCatalog.Serve(data);
+            var client = data.Client();
             Zip(Path.Combine(folder, "crosshair.zip"), "res_mods/version/gui/crosshair_stub.xml", "<a/>", "res_mods/version/gui/crosshair_colors.xml", "<b/>");
             var catalog = Catalog();
             Apply(catalog, client, "crosshair", "minimap");
@@ -266,10 +239,10 @@ namespace Calvomex.ModManager.Tests
             });
             using (server)
             {
-                var folder = Server(data, server.Prefix);
+                var folder = StubCatalog.Serve(data, server.Prefix);
                 File.Copy(Path.Combine(folder, "crosshair.zip"), Path.Combine(folder, name));
                 SetFile(folder, "crosshair", name);
-                var client = Client(data);
+                var client = data.Client();
                 var catalog = Catalog();
 
                 var result = Apply(catalog, client, "crosshair");
@@ -286,9 +259,9 @@ namespace Calvomex.ModManager.Tests
         public void DisabledModIsNotInstalledButStaysPicked()
         {
             using var data = TempDir.AsDataDirectory();
-            var configuration = Path.Combine(Server(data), "Configuration");
+            var configuration = Path.Combine(StubCatalog.Serve(data), "Configuration");
             File.WriteAllText(configuration, File.ReadAllText(configuration).Replace("<Mod Id=\"minimap_zoom\"", "<Mod Id=\"minimap_zoom\" Enabled=\"false\""));
-            var client = Client(data);
+            var client = data.Client();
 
             var result = Apply(Catalog(), client, "crosshair", "minimap_zoom");
             InstallService.ReadSelectionIds(client, out var ids);
@@ -302,7 +275,7 @@ namespace Calvomex.ModManager.Tests
         public void FolderWithoutTheGameIsRefusedUntouched()
         {
             using var data = TempDir.AsDataDirectory();
-            Server(data);
+            StubCatalog.Serve(data);
             var folder = Directory.CreateDirectory(Path.Combine(data.Path, "not_a_game")).FullName;
 
             var result = Apply(Catalog(), folder, "crosshair");
@@ -315,10 +288,10 @@ namespace Calvomex.ModManager.Tests
         public void FontAnInstalledModNeedsIsFoundMissing()
         {
             using var data = TempDir.AsDataDirectory();
-            var configuration = Path.Combine(Server(data), "Configuration");
+            var configuration = Path.Combine(StubCatalog.Serve(data), "Configuration");
             File.WriteAllText(configuration, File.ReadAllText(configuration).Replace("Preview=\"crosshair.png\"/>",
                 "Preview=\"crosshair.png\"><Font File=\"stubsans.ttf\" InstallAs=\"StubSans.ttf\" Name=\"Stub Sans\" SizeKb=\"1\"/></Mod>"));
-            var client = Client(data);
+            var client = data.Client();
             var catalog = Catalog();
             Apply(catalog, client, "crosshair");
 
@@ -357,9 +330,9 @@ namespace Calvomex.ModManager.Tests
             });
             files["/settings"] = System.Text.Encoding.UTF8.GetBytes("{\"latest_version\":2,\"patch\":{\"root\":\"" + server.Prefix
                 + "/patches/\",\"file\":\"camo_{}_{}_{}.zip\"},\"versions\":{\"1\":{\"next\":2},\"2\":{\"patch\":\"direct\"}}}");
-            var folder = Server(data);
+            var folder = StubCatalog.Serve(data);
             AddToCatalog(folder, "", "camo|" + server.Prefix + "/camo_hd_v1.wotmod");
-            var client = Client(data);
+            var client = data.Client();
             Apply(Catalog(), client, "camo");
             SetFile(folder, "camo", server.Prefix + "/camo_hd_v2.wotmod");
             var configUrl = InstallService.CleanCamoConfigUrl;
@@ -380,10 +353,10 @@ namespace Calvomex.ModManager.Tests
         public void RunningModProgramIsClosedForTheUpdateOnlyWhenTheCallerSaysSo()
         {
             using var data = TempDir.AsDataDirectory();
-            var folder = Server(data);
+            var folder = StubCatalog.Serve(data);
             Zip(Path.Combine(folder, "tool.zip"), "mods/version/tool/helper.exe", "v1");
             AddToCatalog(folder, "", "tool|tool.zip");
-            var client = Client(data);
+            var client = data.Client();
             Apply(Catalog(), client, "tool");
             var exe = InClient(client, @"mods\1.24.0.1\tool\helper.exe");
             var unix = Environment.OSVersion.Platform == PlatformID.Unix;
@@ -415,10 +388,10 @@ namespace Calvomex.ModManager.Tests
         public void CanceledCleanInstallPutsBackFilesOutsideTheModFoldersAndTheKeptOriginal()
         {
             using var data = TempDir.AsDataDirectory();
-            var folder = Server(data);
+            var folder = StubCatalog.Serve(data);
             Zip(Path.Combine(folder, "lang.zip"), "res/text/lang.txt", "modded");
             AddToCatalog(folder, "", "<Mod Id=\"lang\" Author=\"Stub\"><Package File=\"lang.zip\" Preserve=\"res/text/lang.txt\" PreserveAs=\"res/text/lang.txt.orig\"/></Mod>");
-            var client = Client(data);
+            var client = data.Client();
             var lang = data.File("game/res/text/lang.txt", "original");
             var catalog = Catalog();
             Apply(catalog, client, "lang");
@@ -437,10 +410,10 @@ namespace Calvomex.ModManager.Tests
         public void RollbackThatCannotPutAFileBackIsKeptAndNamed()
         {
             using var data = TempDir.AsDataDirectory();
-            var folder = Server(data);
+            var folder = StubCatalog.Serve(data);
             Zip(Path.Combine(folder, "extra.zip"), "res/text/extra.txt", "extra");
             AddToCatalog(folder, "", "extra|extra.zip");
-            var client = Client(data);
+            var client = data.Client();
             var catalog = Catalog();
             Apply(catalog, client, "extra");
             var rollback = Path.Combine(client, ".calvomex_rollback");
@@ -461,11 +434,11 @@ namespace Calvomex.ModManager.Tests
         public void FailedModPutsTheOriginalItSetAsideBack()
         {
             using var data = TempDir.AsDataDirectory();
-            var folder = Server(data);
+            var folder = StubCatalog.Serve(data);
             Zip(Path.Combine(folder, "lang.zip"), "res/text/lang.txt", "modded");
             File.WriteAllText(Path.Combine(folder, "broken.zip"), "PK but no zip");
             AddToCatalog(folder, "", "<Mod Id=\"lang\" Author=\"Stub\"><Package File=\"lang.zip\" Preserve=\"res/text/lang.txt\" PreserveAs=\"res/text/lang.txt.orig\"/><Package File=\"broken.zip\"/></Mod>");
-            var client = Client(data);
+            var client = data.Client();
             var lang = data.File("game/res/text/lang.txt", "original");
 
             var result = Apply(Catalog(), client, "lang");
@@ -480,11 +453,11 @@ namespace Calvomex.ModManager.Tests
         public void ReplacementOfALibraryWithNoOriginalIsRefusedBeforeTheModIsTouched()
         {
             using var data = TempDir.AsDataDirectory();
-            var folder = Server(data);
+            var folder = StubCatalog.Serve(data);
             Zip(Path.Combine(folder, "loader_v1.zip"), "res_mods/version/gui/loader.xml", "<v1/>");
             Zip(Path.Combine(folder, "loader_v2.zip"), "res_mods/version/gui/loader.xml", "<v2/>", "res/loader.dll", "replacement");
             AddToCatalog(folder, "", "loader|loader_v1.zip");
-            var client = Client(data);
+            var client = data.Client();
             Apply(Catalog(), client, "loader");
             data.File("game/res/loader.dll", "not the game's own library");
             var configuration = Path.Combine(folder, "Configuration");
@@ -503,11 +476,11 @@ namespace Calvomex.ModManager.Tests
         public void ModStayingUnderAContestedFileARemovedModLaidIsLaidAgain()
         {
             using var data = TempDir.AsDataDirectory();
-            var folder = Server(data);
+            var folder = StubCatalog.Serve(data);
             Zip(Path.Combine(folder, "early.zip"), "res_mods/version/gui/shared.xml", "<early/>");
             Zip(Path.Combine(folder, "late.zip"), "res_mods/version/gui/shared.xml", "<late/>");
             AddToCatalog(folder, "<Contested><Path>res_mods/version/gui/shared.xml</Path></Contested>", "early|early.zip|5", "late|late.zip|9");
-            var client = Client(data);
+            var client = data.Client();
             var catalog = Catalog();
             Apply(catalog, client, "early", "late");
 
@@ -522,8 +495,8 @@ namespace Calvomex.ModManager.Tests
         public void OwnModWhoseFileACatalogModWroteOverIsLaidAgain()
         {
             using var data = TempDir.AsDataDirectory();
-            var folder = Server(data);
-            var client = Client(data);
+            var folder = StubCatalog.Serve(data);
+            var client = data.Client();
             InstallService.PrepareCustomModsFolder(client);
             Zip(Path.Combine(InstallService.CustomModsPath(client), "mine.zip"), "res_mods/version/gui/crosshair_stub.xml", "<mine/>");
             Apply(Catalog(), client, "crosshair");
@@ -541,8 +514,8 @@ namespace Calvomex.ModManager.Tests
         public void SevenZipThatUnpacksWholeTheSecondTimeIsPutDownToTheComputer()
         {
             using var data = TempDir.AsDataDirectory();
-            Server(data);
-            var client = Client(data);
+            StubCatalog.Serve(data);
+            var client = data.Client();
             var catalog = Catalog();
             var failed = false;
 
@@ -559,7 +532,7 @@ namespace Calvomex.ModManager.Tests
         public void ClientWhoseVersionCannotBeReadIsRefused()
         {
             using var data = TempDir.AsDataDirectory();
-            Server(data);
+            StubCatalog.Serve(data);
             data.File("game/WorldOfTanks.exe", "");
             var client = Path.Combine(data.Path, "game");
 
@@ -572,8 +545,8 @@ namespace Calvomex.ModManager.Tests
         public void ManifestThatCannotBeSavedIsReported()
         {
             using var data = TempDir.AsDataDirectory();
-            Server(data);
-            var client = Client(data);
+            StubCatalog.Serve(data);
+            var client = data.Client();
             Directory.CreateDirectory(Path.Combine(client, InstallService.ManifestFileName));
 
             var result = Apply(Catalog(), client, "crosshair");
@@ -586,7 +559,7 @@ namespace Calvomex.ModManager.Tests
         public void ChosenClientFolderIsRecognizedWithItsVersion()
         {
             using var data = new TempDir();
-            var client = Client(data);
+            var client = data.Client();
             data.File("game/game_info.xml", "<protocol><game><id>WOT.EU.PRODUCTION</id></game></protocol>");
 
             var found = GameClientService.FromFolder(client);
@@ -604,7 +577,7 @@ namespace Calvomex.ModManager.Tests
         public void VersionFolderAheadOfTheGameIsPassedOver()
         {
             using var data = new TempDir();
-            var client = Client(data);
+            var client = data.Client();
             Directory.CreateDirectory(Path.Combine(client, "res_mods", "1.23.0.0"));
             Directory.CreateDirectory(Path.Combine(client, "mods", "1.25.0.0"));
 

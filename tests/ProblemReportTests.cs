@@ -15,14 +15,13 @@ namespace Calvomex.ModManager.Tests
             dir.File("notes.txt", "not a log");
             var config = dir.File("Calvomex.WoTModManager.config", "<AppConfig/>");
             var selection = new XDocument(new XElement("Preset", new XElement("Mod", new XAttribute("Id", "xvm"))));
-            dir.File("game/WorldOfTanks.exe", "");
-            dir.File("game/version.xml", "<version.xml><version> v.1.24.0.1 #1180</version></version.xml>");
+            var client = dir.Client();
             dir.File("game/xvm.log", "xvm started");
 
             string archive;
             // The session log is open for writing while the report is built.
             using (new FileStream(log, FileMode.Append, FileAccess.Write, FileShare.ReadWrite))
-                archive = ProblemReportService.BuildArchive(dir.Path, config, selection, Path.Combine(dir.Path, "game"));
+                archive = ProblemReportService.BuildArchive(dir.Path, config, selection, client);
 
             try
             {

@@ -11,40 +11,13 @@ namespace Calvomex.ModManager.Tests
     [Collection("data folder")]
     public class UnattendedInstallTests
     {
-        private const string Version = "1.24.0.1";
-
-        private static string FindStub(string from) =>
-            Directory.Exists(Path.Combine(from, "stubs", "catalog")) ? Path.Combine(from, "stubs", "catalog") : FindStub(Path.GetDirectoryName(from.TrimEnd('/', '\\')));
-
-        // The stub catalog copied to <data>/server and named in brand.override.xml; gives its Configuration file.
-        private static string Server(TempDir data)
-        {
-            var stub = FindStub(AppDomain.CurrentDomain.BaseDirectory);
-            var server = Path.Combine(data.Path, "server");
-            foreach (var file in Directory.GetFiles(stub, "*", SearchOption.AllDirectories))
-            {
-                var copy = Path.Combine(server, file.Substring(stub.Length + 1));
-                Directory.CreateDirectory(Path.GetDirectoryName(copy));
-                File.Copy(file, copy);
-            }
-            var root = Path.Combine(server, "root.xml");
-            File.WriteAllText(root, File.ReadAllText(root).Replace("http://127.0.0.1:8080", server));
-            Brand.LoadOverrides(data.File("brand.override.xml", "<BrandOverride><RootConfigUrl>" + root + "</RootConfigUrl></BrandOverride>"));
-            return Path.Combine(server, Version, "Configuration");
-        }
+        private const string Version = StubCatalog.Version;
 
         private static ConfigurationService Settings()
         {
             var configuration = new ConfigurationService();
             configuration.Load();
             return configuration;
-        }
-
-        private static string Client(TempDir data, string name)
-        {
-            data.File(name + "/WorldOfTanks.exe", "");
-            data.File(name + "/version.xml", "<version.xml><version> v." + Version + " #1180</version></version.xml>");
-            return Path.Combine(data.Path, name);
         }
 
         private static string[] ModFiles(string client) =>
@@ -58,9 +31,9 @@ namespace Calvomex.ModManager.Tests
         public void PresetFileOnTheCommandLineIsInstalledIntoTheDirFolder()
         {
             using var data = TempDir.AsDataDirectory();
-            Server(data);
+            StubCatalog.Serve(data);
             var preset = data.File("friends.wotpreset", "<Preset Game=\"WoT\"><Mod Id=\"crosshair\">Plain crosshair</Mod><Mod>Dźwięki</Mod></Preset>");
-            var cli = CommandLine.ParseCommandLine(new[] { "/VERYSILENT", "/DIR=\"" + Client(data, "game") + "\"", "/PRESET=\"" + preset + "\"" });
+            var cli = CommandLine.ParseCommandLine(new[] { "/VERYSILENT", "/DIR=\"" + data.Client() + "\"", "/PRESET=\"" + preset + "\"" });
 
             var client = GameClientService.FromFolder(cli.Dir).Path;
             var catalog = new CatalogService(Settings()).LoadCatalog(InstallService.DetectVersionFolder(client));
@@ -74,7 +47,7 @@ namespace Calvomex.ModManager.Tests
         public void PresetSelectsOnlyEnabledModsThatInstallSomething()
         {
             using var data = TempDir.AsDataDirectory();
-            var configuration = Server(data);
+            var configuration = Path.Combine(StubCatalog.Serve(data), "Configuration");
             File.WriteAllText(configuration, File.ReadAllText(configuration)
                 .Replace("<Mod Id=\"minimap_zoom\"", "<Mod Id=\"minimap_zoom\" Enabled=\"false\"")
                 .Replace("<Mod Id=\"sounds\"", "<Mod Id=\"note\" Author=\"Stub\"/><Mod Id=\"sounds\""));
@@ -88,7 +61,7 @@ namespace Calvomex.ModManager.Tests
         public void PresetThatCannotBeUsedIsRefusedWithTheReason()
         {
             using var data = TempDir.AsDataDirectory();
-            Server(data);
+            StubCatalog.Serve(data);
             var catalog = new CatalogService(Settings()).LoadCatalog(Version);
             var errors = new List<string>();
             var presets = new[]
@@ -109,8 +82,8 @@ namespace Calvomex.ModManager.Tests
         public void DamagedInstalledListRefusesTheInstallUntilAccepted()
         {
             using var data = TempDir.AsDataDirectory();
-            Server(data);
-            var client = Client(data, "game");
+            StubCatalog.Serve(data);
+            var client = data.Client();
             var catalog = new CatalogService(Settings()).LoadCatalog(Version);
             new InstallService(catalog).Apply(client, new[] { "minimap" }, false, p => { }, null);
             var list = Path.Combine(client, InstallService.ManifestFileName);
@@ -135,9 +108,9 @@ namespace Calvomex.ModManager.Tests
         public void UninstallModsEmptiesEveryClientTheSettingsKnow()
         {
             using var data = TempDir.AsDataDirectory();
-            Server(data);
-            var eu = Client(data, "eu");
-            var na = Client(data, "na");
+            StubCatalog.Serve(data);
+            var eu = data.Client("eu");
+            var na = data.Client("na");
             var settings = Settings();
             settings.Config.Clients.Add(new ClientConfig { Path = eu, IsActive = true, Source = "Manual" });
             settings.Config.Clients.Add(new ClientConfig { Path = na, Source = "Manual" });
