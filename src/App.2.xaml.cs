@@ -1046,6 +1046,7 @@ namespace Calvomex.ModManager
                     XElement root = XDocument.Parse(rootText).Root;
                     catalog.SetupUrl = root?.Element("SetupUrl")?.Value?.Trim();
                     catalog.AppVersion = root?.Element("AppVersion")?.Value?.Trim();
+                    catalog.SetupSha256 = root?.Element("SetupSha256")?.Value?.Trim();
                 }
                 catch (Exception ex)
                 {
