@@ -758,7 +758,7 @@ public class CatalogService
         };
 
         var locByItem = ReadLocalizations();
-        List<CatalogLoc> Locs(string? id) => locByItem.TryGetValue(id!, out var list) ? list : new List<CatalogLoc>();
+        List<CatalogLoc> Locs(string? id) => id != null && locByItem.TryGetValue(id, out var list) ? list : new List<CatalogLoc>();
         // All Implicit elements are merged. These packages read fewer attributes than a mod's
         // package: no Choice, Order or Language.
         foreach (var implicitPackage in root.Elements("Implicit").Elements("Package"))
