@@ -40,6 +40,7 @@ namespace Calvomex.ModManager.Services
                 // because chosen only grows and can hold no more than the active mods.
                 var keys = new HashSet<string>(active
                     .Where(mod => chosen.Contains(mod.Id))
+                    .Concat(toInstall)
                     .SelectMany(mod => mod.Actions.Select(action => action.TargetKey())),
                     StringComparer.OrdinalIgnoreCase);
                 if (keys.Count == 0)
