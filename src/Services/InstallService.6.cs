@@ -28,7 +28,7 @@ namespace Calvomex.ModManager.Services
             while (true)
             {
                 var keys = new HashSet<string>(
-                    active.Where(mod => chosen.Contains(mod.Id))
+                    active.Concat(toInstall).Where(mod => chosen.Contains(mod.Id))
                         .SelectMany(mod => mod.Actions.Select(action => action.TargetKey())),
                     StringComparer.OrdinalIgnoreCase);
                 if (keys.Count == 0) break;
