@@ -500,7 +500,7 @@ namespace Calvomex.ModManager.Services
                 }
             }
 
-            if (cut < 0 && floor > 0)
+            if (cut < 0)
             {
                 // The newest line that starts with a timestamp.
                 int start = text.LastIndexOf("\n[", StringComparison.Ordinal);
@@ -509,7 +509,7 @@ namespace Calvomex.ModManager.Services
                 {
                     // Start the kept part at the first whole line after the floor.
                     int lineEnd = text.IndexOf('\n', floor);
-                    cut = lineEnd < 0 ? -1 : lineEnd + 1;
+                    cut = floor == 0 ? 0 : lineEnd < 0 ? -1 : lineEnd + 1;
                 }
             }
 
