@@ -175,6 +175,9 @@ namespace Calvomex.ModManager.Services.Native
 
         private static string Text(XElement parent, string name)
         {
+            XAttribute attribute = parent.Attribute(name);
+            if (attribute != null)
+                return attribute.Value.Trim();
             XElement child = parent.Element(name);
             return child == null ? null : child.Value.Trim();
         }
