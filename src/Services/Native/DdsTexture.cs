@@ -176,9 +176,9 @@ namespace Calvomex.ModManager.Services.Native
                             alphaBits |= (ulong)raw[block + 2 + i] << (i * 8);
                     }
 
-                    // The 1-bit-alpha result is not used here, because alpha comes from the alpha
-                    // block.
-                    BuildColors(raw, block + 8, colors);
+                    // Alpha comes from the alpha block, so the colour block here is always in
+                    // four-colour mode, whatever the order of the reference colours.
+                    BuildColors(raw, block + 8, colors, true);
                     uint selectors = BitConverter.ToUInt32(raw, block + 12);
 
                     for (int i = 0; i < 16; i++)
@@ -241,9 +241,10 @@ namespace Calvomex.ModManager.Services.Native
         /// <summary>
         /// Fills <paramref name="colors"/> bytes 0..3 and 4..7 with the two reference colours (BGRA)
         /// and 8..15 with the derived pair: the 2:1 mixes when the first reference colour is the
-        /// larger one, otherwise the midpoint and black. Returns true in the latter, 1-bit-alpha case.
+        /// larger one or <paramref name="fourColours"/> is set, otherwise the midpoint and black.
+        /// Returns true in the latter, 1-bit-alpha case.
         /// </summary>
-        private static bool BuildColors(byte[] raw, int offset, byte[] colors)
+        private static bool BuildColors(byte[] raw, int offset, byte[] colors, bool fourColours = false)
         {
             ushort first = BitConverter.ToUInt16(raw, offset);
             ushort second = BitConverter.ToUInt16(raw, offset + 2);
@@ -251,7 +252,7 @@ namespace Calvomex.ModManager.Services.Native
             Rgb565(second, colors, 4);
 
             // The colours are compared as raw 16-bit values, not by brightness.
-            if (first > second)
+            if (first > second || fourColours)
             {
                 for (int channel = 0; channel < 3; channel++)
                 {
