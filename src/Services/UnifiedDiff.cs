@@ -66,8 +66,10 @@ namespace Calvomex.ModManager.Services
                 if (current == null || current.Complete)
                     continue;
 
-                // "---" and "+++" belong to the file header, which means nothing to a single-file patch.
-                if (line.StartsWith("---", StringComparison.Ordinal) || line.StartsWith("+++", StringComparison.Ordinal))
+                // "---" and "+++" on a side that already holds all its lines belong to the file header,
+                // which means nothing to a single-file patch. Otherwise they are removed or added lines.
+                if ((line.StartsWith("---", StringComparison.Ordinal) && current.Before.Count >= current.OldCount)
+                    || (line.StartsWith("+++", StringComparison.Ordinal) && current.After.Count >= current.NewCount))
                     continue;
 
                 // A patch handed over by hand may have lost an empty context line's leading space.
