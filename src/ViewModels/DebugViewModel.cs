@@ -429,8 +429,10 @@ namespace Calvomex.ModManager.ViewModels
             if (rows == null || rows.Count == 0) return;
             int at = Items.Count;
             foreach (var row in rows) Items.Add(row);
-            // One Add notice covers the whole batch, starting at the index of the first new row.
-            Announce(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, (System.Collections.IList)rows, at));
+            // A single new row is announced as an Add at its index; a larger batch is announced as one Reset.
+            Announce(rows.Count == 1
+                ? new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, rows[0], at)
+                : new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
         }
 
         private void Announce(NotifyCollectionChangedEventArgs change)
