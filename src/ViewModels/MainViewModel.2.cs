@@ -202,7 +202,7 @@ namespace Calvomex.ModManager.ViewModels
             ShowClientsCommand = new RelayCommand(_ => { Clients.RefreshCounts(); CurrentViewModel = Clients; });
             ShowModsCommand = new RelayCommand(_ => CurrentViewModel = Mods);
             // Remembers the page to return to when Back is used.
-            ShowSettingsCommand = new RelayCommand(_ => { _viewModelBeforeSettings = CurrentViewModel; CurrentViewModel = Settings; });
+            ShowSettingsCommand = new RelayCommand(_ => { if (CurrentViewModel != Settings) _viewModelBeforeSettings = CurrentViewModel; CurrentViewModel = Settings; });
             ShowUpdatesCommand = new RelayCommand(_ =>
             {
                 // When Settings is already open, the page remembered before it is kept.
