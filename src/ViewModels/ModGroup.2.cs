@@ -183,6 +183,8 @@ namespace Calvomex.ModManager.ViewModels
             _isExpanded = expanded;
             OnPropertyChanged(nameof(IsExpanded));
             OnPropertyChanged(nameof(ShowNewBadge));
+            OnPropertyChanged(nameof(GroupContentVisible));
+            OnPropertyChanged(nameof(HeaderExpanded));
         }
 
         /// <summary>
