@@ -742,6 +742,8 @@ public partial class ModsViewModel : ObservableObject
         // A failure leaves found null, which SetOutdated turns into an empty list.
         try { found = await Task.Run(() => InstallService.FindOutdated(catalog, client)); }
         catch (Exception ex) { Logger.Warn("Could not check which mods are behind: " + ex.Message); }
+        // A result for another catalog or client, or one that arrives after gating came on, is outdated.
+        if (!ReferenceEquals(catalog, _catalog) || !string.Equals(client, ActiveClientPath, StringComparison.Ordinal) || IsGated) return;
         SetOutdated(found);
         Logger.Info(HasOutdated
             ? "Mods behind the catalog: " + OutdatedCount + " (" + OutdatedSizeText + ")"
