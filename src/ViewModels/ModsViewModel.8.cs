@@ -156,7 +156,7 @@ namespace Calvomex.ModManager.ViewModels
                 if (string.Equals(id, "_implicit", StringComparison.OrdinalIgnoreCase)
                     || id.StartsWith("modhub:", StringComparison.OrdinalIgnoreCase)
                     || IsStatusRow(id)
-                    || options.AnnouncedGone.Any(mark => mark.Id == id))
+                    || options.AnnouncedGone.Any(mark => mark.Id == id && SameClient(mark.Client, client)))
                     continue;
                 // Exact id first, then ignoring case, because had and live compare ids without
                 // case.
