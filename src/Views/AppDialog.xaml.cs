@@ -275,6 +275,7 @@ namespace Calvomex.ModManager.Views
             {
                 // Activate the focused button; default to Yes/OK.
                 if (SecondaryButton.IsKeyboardFocused) OnSecondary(SecondaryButton, null);
+                else if (TertiaryButton.IsKeyboardFocused) OnTertiary(TertiaryButton, null);
                 else OnPrimary(sender, null);
                 // Without this, Enter on a focused button would also click it, answering and
                 // closing twice.
