@@ -33,6 +33,7 @@ namespace Calvomex.ModManager.Views
             _targetBounds = targetBounds;
             // Force one reposition for the new step.
             _lastTarget = Rect.Empty;
+            _lastSize = Size.Empty;
             Heading.SetResourceReference(System.Windows.Controls.TextBlock.TextProperty, "Tour." + key + ".Title");
             // A step may take its body text from another key.
             Body.SetResourceReference(System.Windows.Controls.TextBlock.TextProperty, bodyKey ?? "Tour." + key + ".Body");
