@@ -231,9 +231,9 @@ namespace Calvomex.ModManager.Views
             long total = 0;
             foreach (Shot shot in _shots) total += shot.Bytes;
             // Divided by 1048576, so the MB shown here are binary megabytes.
-            long budget = ProblemReportService.AttachmentBudgetBytes;
+            long budget = ProblemReportService.AttachmentBudgetBytes / 2;
             BudgetText.Text = _shots.Count == 0 ? string.Empty
-                : string.Format(Loc("Report.ScreenshotsSize", "{0} of {1:0.0} MB"), _shots.Count, budget / 1048576.0);
+                : string.Format(Loc("Report.ScreenshotsSize", "{0} of {1:0.0} MB"), (total / 1048576.0).ToString("0.0"), budget / 1048576.0);
             BudgetText.Tag = total;
         }
 
