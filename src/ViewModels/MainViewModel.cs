@@ -296,8 +296,9 @@ public class MainViewModel : ObservableObject
         });
         ShowSettingsCommand = new RelayCommand(_ =>
         {
-            // The panel left behind is remembered so Back returns to it.
-            _viewModelBeforeSettings = CurrentViewModel;
+            // The panel left behind is remembered so Back returns to it; Settings itself is not.
+            if (CurrentViewModel != Settings)
+                _viewModelBeforeSettings = CurrentViewModel;
             CurrentViewModel = Settings;
         });
         ShowUpdatesCommand = new RelayCommand(_ =>
