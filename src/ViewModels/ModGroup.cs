@@ -457,6 +457,8 @@ public class ModGroup : ObservableObject
         _isExpanded = expanded;
         OnPropertyChanged(nameof(IsExpanded));
         OnPropertyChanged(nameof(ShowNewBadge));
+        OnPropertyChanged(nameof(GroupContentVisible));
+        OnPropertyChanged(nameof(HeaderExpanded));
     }
 
     public bool? GroupChecked
