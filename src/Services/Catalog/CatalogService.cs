@@ -1134,7 +1134,7 @@ namespace Calvomex.ModManager.Services.Catalog
                 List<CatalogLoc> locs;
                 // Ids without localizations get a new empty list each call, so callers can add to
                 // it without touching the others.
-                return locByItem.TryGetValue(id, out locs) ? locs : new List<CatalogLoc>();
+                return id != null && locByItem.TryGetValue(id, out locs) ? locs : new List<CatalogLoc>();
             }
             foreach (var packageElement in root.Elements("Implicit").Elements("Package"))
             {
