@@ -92,6 +92,19 @@ namespace Calvomex.ModManager.Tests
         }
 
         [Fact]
+        public void GroupWithoutAnIdIsReadWithItsMods()
+        {
+            using var data = TempDir.AsDataDirectory();
+            var configuration = Path.Combine(StubCatalog.Serve(data), "Configuration");
+            File.WriteAllText(configuration, File.ReadAllText(configuration).Replace("<Group Id=\"minimap\">", "<Group>"));
+
+            var group = Load("1.24.0.1").Categories[0].Groups[1];
+
+            Assert.Null(group.Id);
+            Assert.Equal(new[] { "minimap", "minimap_zoom" }, group.Mods.Select(m => m.Id));
+        }
+
+        [Fact]
         public void ConflictRuleFiresOnlyOnItsPair()
         {
             using var data = TempDir.AsDataDirectory();

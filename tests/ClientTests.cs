@@ -132,5 +132,18 @@ namespace Calvomex.ModManager.Tests
             Assert.Equal("error", new DebugRow(stage).Kind);
             Assert.Equal("warn", new DebugRow(warn).Kind);
         }
+
+        [Fact]
+        public void OldLogKeepsTheRecentLinesOfASessionStartedDaysAgo()
+        {
+            using var dir = new TempDir();
+            string At(double days) => "[" + DateTime.Now.AddDays(-days).ToString("dd.MM.yyyy HH:mm:ss") + "] ";
+            var rule = new string('=', 56);
+            var log = dir.File("Calvomex.WoTModManager.log", "\n" + rule + "\n" + At(3) + "SESSION\n" + rule + "\n" + At(3) + "INFO started\n" + At(0.01) + "INFO still running\n");
+
+            Logger.Initialize(dir.Path);
+
+            Assert.Contains("INFO still running", File.ReadAllText(log));
+        }
     }
 }

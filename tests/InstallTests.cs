@@ -511,6 +511,22 @@ namespace Calvomex.ModManager.Tests
         }
 
         [Fact]
+        public void DiffRemovingACommentLineIsAppliedToTheClientFile()
+        {
+            using var data = TempDir.AsDataDirectory();
+            var folder = StubCatalog.Serve(data);
+            File.WriteAllText(Path.Combine(folder, "fix.diff"), "--- a/x.lua\n+++ b/x.lua\n@@ -1,3 +1,3 @@\n a\n--- old\n+-- new\n b\n");
+            AddToCatalog(folder, "", "<Mod Id=\"luafix\" Author=\"Stub\"><Action Type=\"ApplyDiff\" Target=\"res/scripts/x.lua\" Diff=\"fix.diff\"/></Mod>");
+            var client = data.Client();
+            data.File("game/res/scripts/x.lua", "a\n-- old\nb\n");
+
+            var result = Apply(Catalog(), client, "luafix");
+
+            Assert.Empty(result.Errors);
+            Assert.Equal("a\n-- new\nb\n", File.ReadAllText(InClient(client, @"res\scripts\x.lua")));
+        }
+
+        [Fact]
         public void SevenZipThatUnpacksWholeTheSecondTimeIsPutDownToTheComputer()
         {
             using var data = TempDir.AsDataDirectory();
