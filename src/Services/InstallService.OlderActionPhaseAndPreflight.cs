@@ -17,14 +17,14 @@ namespace Calvomex.ModManager.Services
 {
     public partial class InstallService
     {
-        // Expands an action-only selection with whatever owns the same region (#49). An active mod
+        // Expands an action-only selection with whatever owns the same region. An active mod
         // nobody chose is pulled into this install but is not a pick, so it is neither sticky nor
         // reinstalled on its own - it just has to be back on disk for the merge to mean anything.
         // Anything it owned that was not chosen stays reverted, which is what a checkbox means.
         //
         // Iterated to a fixpoint because the peer's own region can be held by something else.
         // The pulled-in mods are ordered by their install order, so a peer that overlaps a mod is
-        // merged in the same sequence the install itself uses (#75).
+        // merged in the same sequence the install itself uses.
         private static List<CatalogMod> ExpandToActionPeers(List<CatalogMod> active, List<CatalogMod> toInstall)
         {
             var chosen = new HashSet<string>(toInstall.Select(mod => mod.Id), StringComparer.OrdinalIgnoreCase);
