@@ -304,7 +304,7 @@ namespace Calvomex.ModManager.Services
             double speed = 0;
             // Stops on cancel or once three files have failed, counted over large and small files
             // together.
-            Func<bool> stopped = () => (canceled != null && canceled()) || failures >= 3;
+            Func<bool> stopped = () => (canceled != null && canceled()) || failures >= PrefetchFailureLimit;
             // Files of 4 MiB or more go one after another on the worker thread; smaller ones go in
             // batches of up to Connections threads.
             var large = jobs.Where(job => job.Expected >= 4194304L).ToList();
@@ -419,7 +419,7 @@ namespace Calvomex.ModManager.Services
             var measured = jobs.Sum(job => Interlocked.Read(ref job.Done));
             Logger.Stage("DOWNLOAD", $"parallel done: {fetched} of {jobs.Count} fetched, {failures} failed, {Downloader.FormatSize(measured)} in {elapsed}ms ({Downloader.FormatSize((long)(measured * 1000.0 / elapsed))}/s)");
             if (canceled != null && canceled()) { Logger.Stage("CANCELED", "parallel download"); return; }
-            if (failures >= 3) Logger.Warn($"Parallel download stopped after {failures} failed files, the rest go one at a time");
+            if (failures >= PrefetchFailureLimit) Logger.Warn($"Parallel download stopped after {failures} failed files, the rest go one at a time");
         }
 
         private sealed class ZipListed { public string Name; public long Packed, Size; public uint Crc; public string Target; }

@@ -33,13 +33,13 @@ public partial class ModsViewModel : ObservableObject
         // Missing installs count as 0, so unknown counts sort last.
         var ordered = categories.OrderByDescending(pair => pair.Value.Sum(mod => mod.Installs ?? 0L))
             .ThenByDescending(pair => pair.Value.Count).ToList();
-        foreach (var pair in ordered.Take(4))
+        foreach (var pair in ordered.Take(AuthorCategoriesShown))
         {
             var line = new AuthorCategoryLine { Header = pair.Key.DisplayName + " · " + pair.Value.Count.ToString("N0", culture) };
-            foreach (var mod in pair.Value.OrderByDescending(mod => mod.Installs ?? 0L).Take(4))
+            foreach (var mod in pair.Value.OrderByDescending(mod => mod.Installs ?? 0L).Take(AuthorModsShown))
                 line.Mods.Add(new AuthorModLine { Name = mod.Name, HasInstalls = mod.Installs.HasValue,
                     InstallsText = mod.Installs.HasValue ? ModItem.ShortCount(mod.Installs.Value) : string.Empty });
-            int extra = pair.Value.Count - 4;
+            int extra = pair.Value.Count - AuthorModsShown;
             if (extra > 0) line.MoreText = string.Format(Loc("Mods.AuthorsMoreMods", "+{0} more"), extra.ToString("N0", culture));
             entry.Categories.Add(line);
         }
@@ -47,21 +47,21 @@ public partial class ModsViewModel : ObservableObject
         var editions = entry.EditionWork.GroupBy(work => work.Group)
             .OrderByDescending(group => group.Sum(work => work.Downloads ?? 0L))
             .ThenByDescending(group => group.Count()).ToList();
-        foreach (var edition in editions.Take(4))
+        foreach (var edition in editions.Take(AuthorCategoriesShown))
         {
             var works = edition.ToList();
             var line = new AuthorCategoryLine { Header = edition.Key + " · " + works.Count.ToString("N0", culture) };
-            foreach (var work in works.OrderByDescending(work => work.Downloads ?? 0L).Take(4))
+            foreach (var work in works.OrderByDescending(work => work.Downloads ?? 0L).Take(AuthorModsShown))
                 line.Mods.Add(new AuthorModLine { Name = work.Name, HasInstalls = work.Downloads.HasValue,
                     InstallsText = work.Downloads.HasValue ? ModItem.ShortCount(work.Downloads.Value) : string.Empty });
-            int extra = works.Count - 4;
+            int extra = works.Count - AuthorModsShown;
             if (extra > 0) line.MoreText = string.Format(Loc("Mods.AuthorsMoreMods", "+{0} more"), extra.ToString("N0", culture));
             entry.Categories.Add(line);
         }
 
         // Counts lines hidden from both lists. For example, 6 categories and 5 edition groups give
         // 2 + 1 = 3.
-        int hidden = Math.Max(0, ordered.Count - 4) + Math.Max(0, editions.Count - 4);
+        int hidden = Math.Max(0, ordered.Count - AuthorCategoriesShown) + Math.Max(0, editions.Count - AuthorCategoriesShown);
         entry.MoreCategoriesText = hidden > 0
             ? string.Format(Loc("Mods.AuthorsMoreCategories", "Other categories: {0}"), hidden.ToString("N0", culture))
             : null;

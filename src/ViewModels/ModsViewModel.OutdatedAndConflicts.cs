@@ -125,9 +125,9 @@ namespace Calvomex.ModManager.ViewModels
                     return String.Empty;
                 // More than three mods gives the count plus the first three names. For example, 5
                 // changed mods gives "5 mods ... for example: A, B, C."
-                if (_handChanged.Count > 3)
+                if (_handChanged.Count > HandChangedNamed)
                     return String.Format(Loc("Mods.HandChangedLots", "{0} mods are not the modpack versions, because their files were changed or removed outside the app, for example: {1}."),
-                        _handChanged.Count, string.Join(", ", _handChanged.Take(3).Select(HandChangedName)));
+                        _handChanged.Count, string.Join(", ", _handChanged.Take(HandChangedNamed).Select(HandChangedName)));
                 string names = String.Join(", ", _handChanged.Select(HandChangedName));
                 return _handChanged.Count == 1
                     ? String.Format(Loc("Mods.HandChangedOne", "{0} is not the modpack version: its files were changed or removed outside the app."), names)

@@ -866,9 +866,9 @@ namespace Calvomex.ModManager.Services.Catalog
                         http.Proxy = proxy;
                     }
                     http.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
-                    // Both timeouts are in milliseconds, 15 s each, the same as FetchTimeoutMs.
-                    http.Timeout = 15000;
-                    http.ReadWriteTimeout = 15000;
+                    // Both timeouts are in milliseconds, 15 s each.
+                    http.Timeout = FetchTimeoutMs;
+                    http.ReadWriteTimeout = FetchTimeoutMs;
                 }
                 return request;
             }
@@ -921,8 +921,7 @@ namespace Calvomex.ModManager.Services.Catalog
 
             // Another thread holds this path. Poll every 50 ms for up to 15 s until it lets go,
             // then report whether the file exists; no second download is started here.
-            const int patience = 15000;
-            for (int waited = 0; waited < patience; waited += 50)
+            for (int waited = 0; waited < PreviewClaimWaitMs; waited += 50)
             {
                 Thread.Sleep(50);
                 if (!IsPreviewClaimed(localPath))
