@@ -353,12 +353,9 @@ namespace Calvomex.ModManager.Services
                 return info;
             }
 
-            // verdict is already an int, so this cast changes nothing.
-            int code = unchecked((int)verdict);
-
             // No signature at all: a loader marker or the app's own proxy name narrows it down,
             // otherwise it is unsigned. Any signature over bytes that no longer match is Tampered.
-            if (code == TrustENoSignature || code == TrustESubjectFormUnknown || code == TrustEProviderUnknown)
+            if (verdict == TrustENoSignature || verdict == TrustESubjectFormUnknown || verdict == TrustEProviderUnknown)
             {
                 info.Signature = "none";
                 // Any signer read earlier is dropped, since Windows found no signature to back it.
@@ -369,7 +366,7 @@ namespace Calvomex.ModManager.Services
                 if (info.Kind == LibraryKind.OtherProxy)
                     info.Detail = $"names {keptName}";
             }
-            else if (code == TrustEBadDigest)
+            else if (verdict == TrustEBadDigest)
             {
                 info.Signature = "broken - the bytes do not match it (0x80096010)";
                 info.Kind = LibraryKind.Tampered;

@@ -89,8 +89,7 @@ namespace Calvomex.ModManager.Views
             }
             // The card is 360 wide unless the surface is narrower; it never drops below 180 even
             // if that overflows the surface.
-            double preferred = Math.Min(360, Math.Max(180, surface.Width - 32));
-            double width = preferred;
+            double width = Math.Min(360, Math.Max(180, surface.Width - 32));
             if (!target.IsEmpty)
             {
                 // The 44 reserves room for the 28 gap plus the 16 margin; a card beside the target

@@ -46,7 +46,7 @@ namespace Calvomex.ModManager.Services.Diagnostics
 
         public static IEnumerable<string> Collect()
         {
-            var lines = new List<string>
+            return new List<string>
             {
                 "OS: " + Environment.OSVersion.VersionString + " (" + ShortOs + ", " + ShortPlatform + ")",
                 "Wine: " + (IsWine ? "yes" : "no"),
@@ -54,7 +54,6 @@ namespace Calvomex.ModManager.Services.Diagnostics
                 "Processors: " + Environment.ProcessorCount,
                 "Culture: " + System.Globalization.CultureInfo.CurrentCulture.Name + " / UI " + System.Globalization.CultureInfo.CurrentUICulture.Name,
             };
-            return lines;
         }
 
         [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
