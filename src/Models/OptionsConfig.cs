@@ -107,7 +107,7 @@ namespace Calvomex.ModManager.Models
         public string FailedUpdateVersion { get; set; } = "";
 
         [XmlAttribute("ModListStars")]
-        public double ModListStars { get; set; } = 340d;
+        public double ModListWidth { get; set; } = 340d;
 
         [XmlAttribute("PreviewStars")]
         public double PreviewStars { get; set; } = 7d;

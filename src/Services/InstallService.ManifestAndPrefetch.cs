@@ -338,17 +338,17 @@ namespace Calvomex.ModManager.Services
                     total += queued.Total;
                     if (queued.State == StateFetched) counted++;
                 }
-                // through > 0 skips two samples taken in the same tick, so the rate never divides
+                // sinceLastTick > 0 skips two samples taken in the same tick, so the rate never divides
                 // by zero.
                 int now = Environment.TickCount;
-                var through = now - lastTick;
-                if (through > 0)
+                var sinceLastTick = now - lastTick;
+                if (sinceLastTick > 0)
                 {
                     // lastDone is -1 right after the start, so the first sample only sets the
                     // baseline and no speed is computed from it.
                     if (lastDone >= 0)
                     {
-                        double change = (done - lastDone) * 1000.0 / through;
+                        double change = (done - lastDone) * 1000.0 / sinceLastTick;
                         // Exponential smoothing with weight 0.2: a held speed of 1000 B/s and a
                         // new sample of 2000 B/s give 1200 B/s.
                         speed = speed <= 0 ? change : speed - 0.2 * (speed - change);

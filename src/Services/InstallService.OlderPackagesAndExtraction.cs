@@ -137,12 +137,12 @@ public partial class InstallService
         {
             // Client older than every existing folder: fall back to the newest folder overall
             // instead of returning nothing and failing on name guesswork.
-            if (installed != "?" && Version.TryParse(installed, out var honest))
+            if (installed != "?" && Version.TryParse(installed, out var installedVersion))
             {
                 // Versions compare numerically, so 1.10 is newer than 1.9. A missing component
                 // counts as lower, so folder 1.2 is within client 1.2.0, but folder 1.2.0 is ahead
                 // of client 1.2.
-                var within = found.Where(v => v <= honest).ToList();
+                var within = found.Where(v => v <= installedVersion).ToList();
                 if (within.Count > 0)
                 {
                     return within.Max()!.ToString();

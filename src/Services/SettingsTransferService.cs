@@ -42,10 +42,9 @@ namespace Calvomex.ModManager.Services
         /// <summary>Writes the settings to <paramref name="path"/>.</summary>
         public static void Export(AppConfig config, string path, TransferredMods mods = null)
         {
-            // The element names are the file format. ModListStars is written as ModListWidth and
-            // PreviewStars as PreviewWeight, and Import maps them back, so renaming either breaks
-            // files already exported. Version, Product, Created and AppVersion are written, but
-            // Import reads only Game.
+            // The element names are the file format. PreviewStars is written as PreviewWeight, and
+            // Import maps it back, so renaming it breaks files already exported. Version, Product,
+            // Created and AppVersion are written, but Import reads only Game.
             var options = config.Options;
             var document = new XDocument(
                 new XElement("CalvomexSettings",
@@ -57,7 +56,7 @@ namespace Calvomex.ModManager.Services
                     new XElement("Language", config.Language ?? string.Empty),
                     new XElement("Options",
                         Value("Theme", options.Theme),
-                        Value("ModListWidth", options.ModListStars),
+                        Value("ModListWidth", options.ModListWidth),
                         Value("SelectedPanelWidth", options.SelectedPanelWidth),
                         Value("PreviewWeight", options.PreviewStars),
                         Value("CleanInstall", options.CleanInstall),
@@ -128,7 +127,7 @@ namespace Calvomex.ModManager.Services
             {
                 var target = config.Options;
                 applied += Text(options, "Theme", value => target.Theme = value);
-                applied += Number(options, "ModListWidth", value => target.ModListStars = value);
+                applied += Number(options, "ModListWidth", value => target.ModListWidth = value);
                 applied += Number(options, "SelectedPanelWidth", value => target.SelectedPanelWidth = value);
                 applied += Number(options, "PreviewWeight", value => target.PreviewStars = value);
                 applied += Flag(options, "CleanInstall", value => target.CleanInstall = value);

@@ -655,12 +655,12 @@ namespace Calvomex.ModManager.ViewModels
         {
             // This holds the ids of every ticked mod, compared case-insensitively. Ticked mods
             // without an id are left out.
-            HashSet<string> choiceLabels = new HashSet<string>(AllMods().Where(item => item.IsChecked && !string.IsNullOrEmpty(item.Id)).Select(item => item.Id), StringComparer.OrdinalIgnoreCase);
+            HashSet<string> tickedIds = new HashSet<string>(AllMods().Where(item => item.IsChecked && !string.IsNullOrEmpty(item.Id)).Select(item => item.Id), StringComparer.OrdinalIgnoreCase);
             foreach (ModItem item in AllMods().Where(item => item.CatalogModel != null))
             {
                 // Each catalog mod's size is the sum of the packages in effect for the current
                 // ticks. Example: effective packages of 1200 and 300 KB give SizeKb 1500.
-                item.SizeKb = item.CatalogModel.EffectivePackages(choiceLabels).Sum(package => package.SizeKb);
+                item.SizeKb = item.CatalogModel.EffectivePackages(tickedIds).Sum(package => package.SizeKb);
             }
         }
 

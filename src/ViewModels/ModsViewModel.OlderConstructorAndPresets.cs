@@ -379,12 +379,12 @@ namespace Calvomex.ModManager.ViewModels
             try
             {
                 var live = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-                var talked = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                var namesById = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                 foreach (ModItem mod in AllMods())
                 {
                     if (mod.Id == null) continue;
                     live.Add(mod.Id);
-                    if (!talked.ContainsKey(mod.Id) && !string.IsNullOrEmpty(mod.Name)) talked[mod.Id] = mod.Name;
+                    if (!namesById.ContainsKey(mod.Id) && !string.IsNullOrEmpty(mod.Name)) namesById[mod.Id] = mod.Name;
                 }
                 // Off but still in the catalog: most likely the generation no
                 // longer carries it
@@ -415,7 +415,7 @@ namespace Calvomex.ModManager.ViewModels
                     // once until the mod returns.
                     if (options.AnnouncedGone.Any(seen => string.Equals(seen, id, StringComparison.OrdinalIgnoreCase))) continue;
                     NamedMod remembered = known.FirstOrDefault(n => string.Equals(n.Id, id, StringComparison.OrdinalIgnoreCase));
-                    talked.TryGetValue(id, out string name);
+                    namesById.TryGetValue(id, out string name);
                     // The name falls back in order: the catalog name, then the remembered name,
                     // then the id with underscores as spaces. For example, "team_panels" with no
                     // known name is shown as "team panels".

@@ -487,21 +487,21 @@ public class CatalogService
     {
         // A validator is used only for a server source when a validator set was passed in. A local
         // folder source is always copied afresh.
-        var thorough = validators != null && IsHttp(cacheLocation)
+        var validator = validators != null && IsHttp(cacheLocation)
             ? new FileValidator
             {
                 ETag = validators.TryGetValue(relative, out var etag) ? etag : null
             }
             : null;
 
-        if (EnsureLocalFile(cacheLocation, _localDirectory!, relative, validator: thorough))
+        if (EnsureLocalFile(cacheLocation, _localDirectory!, relative, validator: validator))
         {
             // An unchanged file keeps its stored ETag. A changed file that came back without an
             // ETag loses its entry, so the old one is not sent again.
-            if (thorough != null && !thorough.Unchanged)
+            if (validator != null && !validator.Unchanged)
             {
-                if (string.IsNullOrEmpty(thorough.ETag)) validators!.Remove(relative);
-                else validators![relative] = thorough.ETag!;
+                if (string.IsNullOrEmpty(validator.ETag)) validators!.Remove(relative);
+                else validators![relative] = validator.ETag!;
             }
             return;
         }

@@ -101,9 +101,9 @@ namespace Calvomex.ModManager.Services.Diagnostics
                     }
                 }
 
-                bool gameBin;
-                state.Verdict = Verdict(state.Library, state.Kept, out gameBin);
-                state.Broken = gameBin;
+                bool broken;
+                state.Verdict = Verdict(state.Library, state.Kept, out broken);
+                state.Broken = broken;
                 // The verdict is computed first and then overridden, so an inactive bin never
                 // counts as broken whatever it holds.
                 if (!active)
@@ -150,10 +150,10 @@ namespace Calvomex.ModManager.Services.Diagnostics
 
             GameLibraryIdentity.LibraryInfo library = GameLibraryIdentity.Inspect(Path.Combine(bin64, LibraryName), KeptName);
             GameLibraryIdentity.LibraryInfo kept = GameLibraryIdentity.Inspect(Path.Combine(bin64, KeptName), KeptName);
-            bool gameBin;
-            string verdict = Verdict(library, kept, out gameBin);
-            foreign = gameBin && (GameLibraryIdentity.IsForeign(library) || GameLibraryIdentity.IsForeign(kept));
-            return gameBin ? verdict : null;
+            bool broken;
+            string verdict = Verdict(library, kept, out broken);
+            foreign = broken && (GameLibraryIdentity.IsForeign(library) || GameLibraryIdentity.IsForeign(kept));
+            return broken ? verdict : null;
         }
 
         /// <summary>

@@ -210,7 +210,7 @@ namespace Calvomex.ModManager.Views.Pages
     {
       try
       {
-        double stored = Configuration.Config.Options.ModListStars;
+        double stored = Configuration.Config.Options.ModListWidth;
         // The stored value is applied as a pixel width; anything under 240 is ignored and anything
         // over 560 is capped.
         if (stored >= ListColumnMinWidth)
@@ -1998,7 +1998,7 @@ namespace Calvomex.ModManager.Views.Pages
         double width = ListColumn.Width.IsAbsolute && ListColumn.Width.Value > 0
           ? ListColumn.Width.Value
           : ListColumn.ActualWidth;
-        Configuration.Config.Options.ModListStars = width;
+        Configuration.Config.Options.ModListWidth = width;
         Configuration.Save();
       }
       catch (Exception ex)

@@ -6,6 +6,6 @@ namespace System.Runtime.CompilerServices
         /// <summary>
         /// Stores the given integer in Version; allowed once per module only.
         /// </summary>
-        public RefSafetyRulesAttribute(int b) { Version = b; }
+        public RefSafetyRulesAttribute(int version) { Version = version; }
     }
 }
